@@ -4,7 +4,6 @@ using System.Web.Services;
 using System.Web.Script.Serialization;
 using System.Data;
 using System.Data.SqlClient;
-using Infinity.Shared.C.GlobalsERP;
 using Infinity.Shared.C.Globals;
 using System.Web.Script.Services;
 using Infinity.SM.S.Admin;
@@ -22,7 +21,7 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public string getMainMenu()
         {
-            string mainConnectionString = "Data Source=203.0.113.29;Initial Catalog=InfinitySystem;User ID=sa;Password=YOUR_PASSWORD";
+            string mainConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["mainConnectionString"].ConnectionString;
             connection = new System.Data.SqlClient.SqlConnection(mainConnectionString);
             try
             {

@@ -14,7 +14,6 @@ using Newtonsoft.Json.Linq;
 using Shared.Library;
 using Infinity.Shared.C.Security;
 using Infinity.Shared.C.Globals;
-using Infinity.Shared.C.GlobalsERP;
 using Infinity.SM.S.Admin;
 using Shared.Entity;
 

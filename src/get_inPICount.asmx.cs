@@ -16,8 +16,6 @@ using System.Web.Script.Serialization;
 using Newtonsoft.Json.Linq;
 using Shared.Entity;
 using Infinity.SM.C.Admin;
-using Infinity.Shared.C.GlobalsERP;
-using App.Client;
 
 using System.Net.Mail;
 using System.Net.Mime;
@@ -321,7 +319,7 @@ namespace inPICountService
         public void getTsTimeSummaryWorkDay(string pName, string pPassword, string pMonth, string pYear)
         {
             CResult cr = null;
-            string connectionEss = "Data Source=192.168.1.20;Initial Catalog=InfinitySystem;User ID=sa;Password=<password>";
+            string connectionEss = System.Configuration.ConfigurationManager.ConnectionStrings["connectionEss"].ConnectionString;
             connection = new SqlConnection(connectionEss);
             try
             {
@@ -529,7 +527,7 @@ namespace inPICountService
                         "<td>"+ pReason +"</td>" +
                         "</tr>" +
                         "</table>";
-                        string sendRes = sendEmail(pHTML);
+                        bool sendRes = sendEmail(pHTML);
                     }
 
                     SendResult(res);

@@ -9,16 +9,12 @@ using System.Web.Script.Services;
 using System.Web.Services;
 
 using Shared.Library;
-using Shared.Library.WS;
 using Infinity.Shared.C.Security;
-using Infinity.Shared.C.GlobalsERP;
 
 using System.Data.SqlClient;
-using App.Client;
 
 using Infinity.SM.S.Admin;
 using Infinity.SM.C.Admin;
-using Infinity.SM.Entity.Admin;
 using Infinity.Shared.C.Globals;
 
 namespace inPICountService

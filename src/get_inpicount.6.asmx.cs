@@ -32,9 +32,9 @@ namespace inPICountService
         public bool isWeb = false;
 
         //хөгжүүлэлтийн
-        string connetionString = "Data Source=192.168.1.23;Initial Catalog=InfinitySystem;User ID=sa;Password=<password>";
+        string connetionString = System.Configuration.ConfigurationManager.ConnectionStrings["connetionString"].ConnectionString;
         //Сервер
-        string connetionString1 = "Data Source=192.168.20.20;Initial Catalog=InfinitySystem;User ID=sa;Password=<password>";
+        string connetionString1 = System.Configuration.ConfigurationManager.ConnectionStrings["connetionString1"].ConnectionString;
 
         /// <summary>
         /// Хэрэглэгчийн ажилчдын гэрээг татаж авна.

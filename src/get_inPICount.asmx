@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="get_inPICount.asmx.cs" Class="inPICountService.get_inPICount" %>
