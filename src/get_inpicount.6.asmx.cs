@@ -151,7 +151,7 @@ namespace inPICountService
 
                         using (SmtpClient smtpClient = new SmtpClient(smtp.Trim(), Convert.ToInt32(port)))
                         {
-                            smtpClient.UseDefaultCredentials = true;
+                            smtpClient.UseDefaultCredentials = false;
                             smtpClient.Credentials = new System.Net.NetworkCredential(fMail.Trim(), pass);
                             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                             smtpClient.EnableSsl = false;

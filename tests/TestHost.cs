@@ -35,12 +35,12 @@ public static class Host
 
     public static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
 
-    /// <summary>A table with string columns; each row gives a value per column.</summary>
+    /// <summary>A table with string columns (or "Name:int"); each row gives a value per column.</summary>
     public static DataTable Table(string name, string columns, params object[][] rows)
     {
         var table = new DataTable(name);
         foreach (string column in columns.Split(','))
-            table.Columns.Add(column.Trim());
+            table.Columns.Add(column.Split(':')[0].Trim(), column.EndsWith(":int") ? typeof(int) : typeof(string));
         foreach (object[] row in rows)
             table.Rows.Add(row);
         return table;
@@ -67,7 +67,24 @@ public static class Host
         return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.Split('\t').ElementAtOrDefault(1) == name).ToArray() : new string[0];
     }
 
-    public static string LastCall(string name) => Calls(name).LastOrDefault() ?? "";
+    /// <summary>The last call of this name, with the white space between XML tags taken out.</summary>
+    public static string LastCall(string name) => System.Text.RegularExpressions.Regex.Replace(Calls(name).LastOrDefault() ?? "", @">\s+<", "><");
+
+    /// <summary>The retData of an answer that succeeded.</summary>
+    public static JsonElement Data(string answer)
+    {
+        var json = Json(answer);
+        Assert.True(json.GetProperty("retType").GetInt32() == 0, answer);
+        return json.GetProperty("retData");
+    }
+
+    /// <summary>The retDesc of an answer that failed.</summary>
+    public static string Error(string answer)
+    {
+        var json = Json(answer);
+        Assert.True(json.GetProperty("retType").GetInt32() != 0, answer);
+        return json.GetProperty("retDesc").GetString();
+    }
 
     public static string Hash(string password) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(password))).ToLowerInvariant();
 }
