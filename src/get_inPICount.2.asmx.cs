@@ -843,7 +843,7 @@ namespace inPICountService
             try
             {
                 DataSet result = new DataSet();
-                if (CustID.Trim() == "" && Name.Trim() == "") SendError(Int32.MaxValue, "Даатгуулагчийн код эсвэл нэрийн аль нэгийг оруулна уу.");
+                if (CustID.Trim() == "" && Name.Trim() == "") { SendError(Int32.MaxValue, "Даатгуулагчийн код эсвэл нэрийн аль нэгийг оруулна уу."); return; }
 
                 DataTable customer;
 

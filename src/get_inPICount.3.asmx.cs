@@ -30,7 +30,10 @@ namespace inPICountService
 
 				// check parameters
 				if (CustID.Trim() == "") 
+				{
 					SendError(int.MaxValue, "Даатгуулагчийн дугаарыг оруулна уу.");
+					return;
+				}
 
 				// get data
 				// get customer
@@ -65,7 +68,10 @@ namespace inPICountService
 
 				// check parameters
 				if(VehicleID.Trim() == "")
+				{
 					SendError(int.MaxValue, "Тээврийн хэрэгслийн дугаарыг оруулна уу.");
+					return;
+				}
 
 				// get data
                 // get vehicle
@@ -444,7 +450,10 @@ namespace inPICountService
 
 				// check parameters
 				if (ProductID.Trim() == "")
+				{
 					SendError(int.MaxValue, "Бүтээгдэхүүн оруулна уу.");
+					return;
+				}
 
 				// get data
 				var dt = GetProductPropery(token, ProductID, "C");

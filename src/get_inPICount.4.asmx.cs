@@ -168,12 +168,12 @@ namespace inPICountService
                 xData.Descendants().Where(e => e.IsEmpty).Remove();
 
                 var res = ExecuteQuery(token, "IS_045", "SM", xData.ToString(), "");
-                // Only a failure is reported here; a successful delete sends no response from this
-                // method.
+                // A failure and a successful delete are both sent back as the query's result.
                 if (res.retType != 0)
                 {
                     SendResult(res); return;
                 }
+                SendResult(res);
             }
             catch (Exception ex) { SendError(int.MaxValue, ex.Message); }
         }
@@ -791,11 +791,10 @@ namespace inPICountService
             try
             {
                 // When the host is a literal IP address it is pinged first, so an unreachable
-                // server fails fast. A host name skips the ping.
+                // server fails fast. A host name, or a path that is no URI, skips the ping.
                 using (Ping pingSender = new Ping())
                 {
-                    Uri uri = new Uri(path);
-                    if (IPAddress.TryParse(uri.Host, out IPAddress ip))
+                    if (Uri.TryCreate(path, UriKind.Absolute, out Uri uri) && IPAddress.TryParse(uri.Host, out IPAddress ip))
                     {
                         PingReply reply = pingSender.Send(ip);
                         if (reply.Status != IPStatus.Success)

@@ -94,6 +94,7 @@ namespace inPICountService
                 {
                     result.retType = 101;
                     result.retDesc = "Password Encryption failed!";
+                    SendResult(result);
                     return;
                 }
                 string parameter = "<NewDataSet><BusinessObject><loginPassNew>" + System.Security.SecurityElement.Escape(encryptPass) + "</loginPassNew><EmpCode>" + System.Security.SecurityElement.Escape(empCode) + "</EmpCode></BusinessObject></NewDataSet>";
@@ -103,6 +104,7 @@ namespace inPICountService
                     SendResult(result);
                     return;
                 }
+                SendResult(result);
             }
             catch (Exception ex)
             {

@@ -252,7 +252,8 @@ public class TokenJobTests
         Assert.Contains("<RowStatus>I</RowStatus><PerPost>202401</PerPost>", LastCall("IS_025"));
 
         Write("InfinityERP", "IS_045", Table("t", "Result", Row("deleted")));
-        Post("Sheet_DeleteContract", ("token", Token), ("json", "{\"isContract\":{\"ContractNo\":\"K901\"}}"));
+        var deleted = Data(Post("Sheet_DeleteContract", ("token", Token), ("json", "{\"isContract\":{\"ContractNo\":\"K901\"}}")));
+        Assert.Equal("deleted", deleted.GetProperty("Table")[0].GetProperty("Result").GetString());
         Assert.Contains("<ContractNo>K901</ContractNo>", LastCall("IS_045"));
 
         Write("InfinityERP", "SS_RPT_GetReport", Table("t", "ReportName,ObjName,ModuleName", Row("Sheet", "uspis_RPT_Sheet", "IS")));
@@ -405,7 +406,8 @@ public class TokenJobTests
     public void Password_change_sends_the_hash_of_the_new_password()
     {
         Write("InfinityERP", "uspis_Update_LoginPass", Table("t", "Result", Row("1")));
-        Get("Get_PasswordChange", ("token", Token), ("loginPassNew", "n3w"), ("empCode", "E100"));
+        var changed = Data(Get("Get_PasswordChange", ("token", Token), ("loginPassNew", "n3w"), ("empCode", "E100")));
+        Assert.Equal("1", changed.GetProperty("Table")[0].GetProperty("Result").GetString());
         Assert.Contains("<loginPassNew>" + Hash("n3w") + "</loginPassNew><EmpCode>E100</EmpCode>", LastCall("uspis_Update_LoginPass"));
     }
 
