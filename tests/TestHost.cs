@@ -31,6 +31,9 @@ public static class Host
         return Http.PostAsync(Url + "get_inPICount.asmx/" + method, form).Result.Content.ReadAsStringAsync().Result;
     }
 
+    /// <summary>What Get_Report gives for a key that Generate_Report, Get_EmpDocument or Get_DocumentFile answered.</summary>
+    public static byte[] Report(string key) => Http.GetByteArrayAsync(Url + "get_inPICount.asmx/Get_Report?key=" + key).Result;
+
     public static HttpResponseMessage Send(HttpRequestMessage request) => Http.SendAsync(request).Result;
 
     public static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;

@@ -262,7 +262,7 @@ public class TokenJobTests
         string key = Data(Get("Sheet_GenerateReport", ("token", Token), ("json", "{\"ProductID\":\"0106\",\"InsType\":\"\",\"ContractNo\":\"K1\",\"SheetNo\":\"S1\"}"))).GetString();
         Assert.Contains("<ReportID>IS00132</ReportID>", LastCall("SS_RPT_GetReport"));
         Assert.Contains("<FieldName>ContractNo</FieldName><Value>K1</Value>", LastCall("uspis_RPT_Sheet"));
-        string pdf = Encoding.ASCII.GetString(Host.Send(new HttpRequestMessage(HttpMethod.Get, Url + "get_inPICount.asmx/Get_Report?key=" + key)).Content.ReadAsByteArrayAsync().Result);
+        string pdf = Encoding.ASCII.GetString(Report(key));
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("(Vehicle liability certificate) Tj", pdf);
         Assert.Contains("(K1 | Bold Ltd) Tj", pdf);
@@ -381,7 +381,7 @@ public class TokenJobTests
         string key = Data(Get("Generate_Report", ("token", Token), ("json", "{\"ReportID\":\"HR00001\",\"Suffix\":\"_2024\",\"DepartmentID\":\"D1\"}"))).GetString();
         Assert.Contains("<DepartmentID>D1</DepartmentID>", LastCall("HR_RPT_Staff"));
 
-        string pdf = Encoding.ASCII.GetString(Host.Send(new HttpRequestMessage(HttpMethod.Get, Url + "get_inPICount.asmx/Get_Report?key=" + key)).Content.ReadAsByteArrayAsync().Result);
+        string pdf = Encoding.ASCII.GetString(Report(key));
         Assert.StartsWith("%PDF-1.4", pdf);
         Assert.Contains("(E100 | Bat) Tj", pdf);
         Assert.Contains("(E101 | Saran) Tj", pdf);
@@ -395,11 +395,11 @@ public class TokenJobTests
         Write("InfinityERP", "Web_employeeDoc", Table("t", "FilePath", Row(file)));
         string key = Data(Get("Get_EmpDocument", ("token", Token), ("empDocID", "7"), ("empCode", "E100"))).GetString();
         Assert.Contains("<Value>7</Value><FieldName>EmpCode</FieldName><Value>E100</Value>", LastCall("Web_employeeDoc"));
-        Assert.Equal("employment contract", Host.Send(new HttpRequestMessage(HttpMethod.Get, Url + "get_inPICount.asmx/Get_Report?key=" + key)).Content.ReadAsStringAsync().Result);
+        Assert.Equal("employment contract", Encoding.UTF8.GetString(Report(key)));
 
         Write("InfinityERP", "HR_191", Table("t", "FilePath", Row(file)));
         key = Data(Get("Get_DocumentFile", ("token", Token), ("documentFileNo", "DF1"))).GetString();
-        Assert.Equal("employment contract", Host.Send(new HttpRequestMessage(HttpMethod.Get, Url + "get_inPICount.asmx/Get_Report?key=" + key)).Content.ReadAsStringAsync().Result);
+        Assert.Equal("employment contract", Encoding.UTF8.GetString(Report(key)));
     }
 
     [Fact]

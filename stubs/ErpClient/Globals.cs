@@ -59,7 +59,7 @@ namespace Infinity.Shared.C.Globals
 
         private SqlConnection Open()
         {
-            var connection = new SqlConnection("Data Source=" + IP + "," + Port + ";Initial Catalog=" + _globals.AppName + ";User ID=" + _globals.ProgID + ";Password=" + Key);
+            var connection = new SqlConnection("Data Source=" + IP + "," + Port + ";Initial Catalog=" + _globals.AppName + ";User ID=" + _globals.ProgID + ";Password=" + Key + ";Enlist=false");
             connection.Open();
             return connection;
         }
