@@ -1,7 +1,8 @@
 // Stand-in for SQL Server: a TDS 7.4 server on 127.0.0.1 that serves one data folder, as far as the
 // service's SqlClient calls need it (PRELOGIN without encryption, LOGIN7 with any name and password,
 // SQL batches, and RPC requests such as sp_executesql with their parameters).
-//   DATA_DIR/<database>/<name>.xml  a DataSet written with WriteXml(path, XmlWriteMode.WriteSchema)
+//   DATA_DIR/<database>/<name>.xml  a DataSet written with WriteXml(path, XmlWriteMode.WriteSchema), or
+//                                   plain rows without a schema (every column then is text)
 //   USE [db]                        makes db current; otherwise the login's Initial Catalog is
 //   EXEC name ...                   every table of the file, as result sets in order
 //   SELECT ... FROM [db..]name ...  the first table of the file, all rows
@@ -331,7 +332,7 @@ namespace SqlServerStandIn
             string path = Path.Combine(Program.DataDir, database, name + ".xml");
             if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !File.Exists(path)) return null;
             var ds = new DataSet();
-            ds.ReadXml(path, XmlReadMode.ReadSchema);
+            ds.ReadXml(path);
             return ds;
         }
 
