@@ -76,7 +76,7 @@ namespace SqlServerStandIn
                         case 0x01: Send(Batch(message)); break;
                         case 0x03: Send(Rpc(message)); break;
                         case 0x06: Send(Done(0xFD, 0x20, 0)); break; // attention
-                        default: Send(Concat(Error(0x7FFF, "Unsupported request type " + type, ""), Done(0xFD, 0x02, 0))); break;
+                        default: Send(Error(0x7FFF, "Unsupported request type " + type, "").Concat(Done(0xFD, 0x02, 0)).ToArray()); break;
                     }
                 }
             }
@@ -174,18 +174,19 @@ namespace SqlServerStandIn
             _database = _loginDatabase;
 
             var w = new TdsWriter();
-            w.Raw(EnvChange(1, _database, "master"));
-            w.Byte(0xE3); w.UShort(3 + Collation.Length); w.Byte(7); w.Byte(Collation.Length); w.Bytes(Collation); w.Byte(0);
-            w.Raw(EnvChange(4, PacketSize.ToString(), PacketSize.ToString()));
+            w.Bytes(EnvChange(1, _database, "master"));
+            var collation = new TdsWriter();
+            collation.Byte(7); collation.Byte(Collation.Length); collation.Bytes(Collation); collation.Byte(0);
+            w.Token(0xE3, collation);
+            w.Bytes(EnvChange(4, PacketSize.ToString(), PacketSize.ToString()));
 
             var ack = new TdsWriter();
             ack.Byte(1);
             ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             ack.BVarChar("SQL Server stand-in");
             ack.Bytes(new byte[] { 15, 0, 0x07, 0xD0 });
-            byte[] body = ack.ToArray();
-            w.Byte(0xAD); w.UShort(body.Length); w.Bytes(body);
-            w.Raw(Done(0xFD, 0, 0));
+            w.Token(0xAD, ack);
+            w.Bytes(Done(0xFD, 0, 0));
             return w.ToArray();
         }
 
@@ -193,9 +194,8 @@ namespace SqlServerStandIn
         {
             var body = new TdsWriter();
             body.Byte(type); body.BVarChar(newValue); body.BVarChar(oldValue);
-            byte[] bytes = body.ToArray();
             var w = new TdsWriter();
-            w.Byte(0xE3); w.UShort(bytes.Length); w.Bytes(bytes);
+            w.Token(0xE3, body);
             return w.ToArray();
         }
 
@@ -255,7 +255,7 @@ namespace SqlServerStandIn
                         case "USE":
                             string old = _database;
                             _database = SqlTokens.NameParts(tokens.Next()).Last();
-                            w.Raw(EnvChange(1, _database, old));
+                            w.Bytes(EnvChange(1, _database, old));
                             break;
                         case "EXEC":
                         case "EXECUTE":
@@ -269,10 +269,10 @@ namespace SqlServerStandIn
             }
             catch (Exception ex)
             {
-                w.Raw(Error(0x7FFF, ex.Message, ""));
+                w.Bytes(Error(0x7FFF, ex.Message, ""));
                 doneStatus = 0x02;
             }
-            w.Raw(Done(rpc ? (byte)0xFE : (byte)0xFD, doneStatus, 0));
+            w.Bytes(Done(rpc ? (byte)0xFE : (byte)0xFD, doneStatus, 0));
             return w.ToArray();
         }
 
@@ -293,7 +293,7 @@ namespace SqlServerStandIn
             DataSet ds = Load(database, name);
             if (ds == null)
             {
-                w.Raw(Error(2812, "Could not find stored procedure '" + name + "'.", name));
+                w.Bytes(Error(2812, "Could not find stored procedure '" + name + "'.", name));
                 return false;
             }
             foreach (DataTable table in ds.Tables) WriteTable(w, table, rpc);
@@ -312,7 +312,7 @@ namespace SqlServerStandIn
             DataSet ds = Load(database, name);
             if (ds == null || ds.Tables.Count == 0)
             {
-                w.Raw(Error(208, "Invalid object name '" + name + "'.", ""));
+                w.Bytes(Error(208, "Invalid object name '" + name + "'.", ""));
                 return false;
             }
             WriteTable(w, ds.Tables[0], rpc);
@@ -418,7 +418,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            w.Raw(Done(rpc ? (byte)0xFF : (byte)0xFD, 0x11, table.Rows.Count)); // DONE_MORE | DONE_COUNT
+            w.Bytes(Done(rpc ? (byte)0xFF : (byte)0xFD, 0x11, table.Rows.Count)); // DONE_MORE | DONE_COUNT
         }
 
         private static byte[] Done(byte token, int status, long rows)
@@ -434,15 +434,9 @@ namespace SqlServerStandIn
             body.UInt(number); body.Byte(1); body.Byte(16);
             body.UShort(text.Length); body.Bytes(Encoding.Unicode.GetBytes(text));
             body.BVarChar("stand-in"); body.BVarChar(proc); body.UInt(1);
-            byte[] bytes = body.ToArray();
             var w = new TdsWriter();
-            w.Byte(0xAA); w.UShort(bytes.Length); w.Bytes(bytes);
+            w.Token(0xAA, body);
             return w.ToArray();
-        }
-
-        private static byte[] Concat(params byte[][] parts)
-        {
-            return parts.SelectMany(p => p).ToArray();
         }
     }
 
@@ -452,10 +446,11 @@ namespace SqlServerStandIn
 
         public void Byte(int value) { _data.WriteByte((byte)value); }
         public void Bytes(byte[] value) { _data.Write(value, 0, value.Length); }
-        public void Raw(byte[] value) { Bytes(value); }
         public void UShort(int value) { Bytes(BitConverter.GetBytes((ushort)value)); }
         public void UInt(int value) { Bytes(BitConverter.GetBytes(value)); }
         public void BVarChar(string value) { Byte(value.Length); Bytes(Encoding.Unicode.GetBytes(value)); }
+        /// <summary>A token whose body follows its USHORT length.</summary>
+        public void Token(int type, TdsWriter body) { byte[] bytes = body.ToArray(); Byte(type); UShort(bytes.Length); Bytes(bytes); }
         public byte[] ToArray() { return _data.ToArray(); }
     }
 
