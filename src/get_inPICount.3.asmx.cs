@@ -602,7 +602,7 @@ namespace inPICountService
 					{
 						// Every item is stamped with the saved contract number, which a new
 						// contract only gets from IS_023.
-						item.Element("ContractNo").Value = ContractNo;
+						item.SetElementValue("ContractNo", ContractNo);
 					});
 					result = ExecuteQuery(token, "IS_022", "SM", data.ToString(), "");
 					if (result.retType != EReturnType.Success)

@@ -334,9 +334,6 @@ namespace inPICountService
 
                 DataTable _table = new DataTable();
 
-                connection.Open();
-                isConnected = true;
-
                 string strXMLPara = "<DataSet><BusinessObject> <AvgCost>" + XmlValue(PICountEntity.AvgCost) +
                 "</AvgCost><AvgTotalCost>" + XmlValue(PICountEntity.AvgTotalCost) +
                 "</AvgTotalCost><BarCode>" + XmlValue(PICountEntity.BarCode) +
@@ -367,6 +364,9 @@ namespace inPICountService
                 "</UnitQty><VarianceQty>" + XmlValue(PICountEntity.VarianceQty) +
                 "</VarianceQty><VarianceTotalCost>" + XmlValue(PICountEntity.VarianceTotalCost) +
                 "</VarianceTotalCost></BusinessObject></DataSet>";
+
+                connection.Open();
+                isConnected = true;
 
                 command = new SqlCommand("USE [InfinityERP] EXEC uspin_SEL_inPICount_Service_Update @pXml,0,''", connection);
                 command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;

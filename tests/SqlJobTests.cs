@@ -90,6 +90,9 @@ public class SqlJobTests
         Write("InfinityERP", "uspin_SEL_inPICount_Service_Update", Table("u", "InvtID,UnitQty"));
         var none = Json(Get("setPICountItemQty", ("pName", "u1"), ("pPassword", "p"), ("pCountNo", "C1"), ("pJsonData", "{\"InvtID\":\"A\"}")));
         Assert.Equal("200", none.GetProperty("aaData").GetProperty("code").GetString());
+
+        var empty = Json(Get("setPICountItemQty", ("pName", "u1"), ("pPassword", "p"), ("pCountNo", "C1"), ("pJsonData", "")));
+        Assert.Equal("LoginFailed", empty.GetProperty("CountEntity")[0].GetProperty("RowStatus").GetString());
     }
 
     [Fact]

@@ -188,7 +188,7 @@ public class TokenJobTests
     {
         string managers = string.Join(",", percentages.Split(',').Select(p => "{\"RowStatus\":\"I\",\"Percentage\":\"" + p + "\"}"));
         return "{\"isContract\":{\"ContractNo\":\"\",\"CustID\":\"C1\",\"AgentID\":\"A1\",\"RowStatus\":\"I\",\"PerPost\":\"\",\"LastUserName\":\"\",\"IPAddress\":\"x\",\"MACAddress\":\"x\"}," +
-            "\"isContractItem\":[{\"ContractNo\":\"\",\"RowStatus\":\"I\",\"ProductID\":\"0106\",\"BeginDate\":\"2024.01.01\",\"EndDate\":\"2024.12.31\",\"SheetDate\":\"2024.01.01\",\"SheetNo\":\"S1\"," +
+            "\"isContractItem\":[{\"ContractNo\":null,\"RowStatus\":\"I\",\"ProductID\":\"0106\",\"BeginDate\":\"2024.01.01\",\"EndDate\":\"2024.12.31\",\"SheetDate\":\"2024.01.01\",\"SheetNo\":\"S1\"," +
             "\"PremiumAmt\":\"" + premium + "\",\"ActualAmt\":\"1000000\",\"n01\":\"" + color + "\"}],\"isContractCoManager\":[" + managers + "]}";
     }
 
@@ -415,11 +415,13 @@ public class TokenJobTests
     public void Send_Email_reaches_the_configured_smtp_server()
     {
         int mails = Session.Mail.Messages.Count;
-        var answer = Json(Get("Send_Email", ("token", Token), ("recipient", "a@example.test,b@example.test"), ("subject", "Payslip"), ("body", "Hello")));
+        var answer = Json(Get("Send_Email", ("token", Token), ("recipient", "a@example.test,b@example.test"), ("subject", "Payslip"), ("body", "<p>Leave of <b>3 days</b> approved.</p>")));
         Assert.Equal(0, answer.GetProperty("retType").GetInt32());
         Assert.Equal("Success", answer.GetProperty("retDesc").GetString());
         string mail = Session.Mail.Last(mails);
         Assert.Contains("Subject: Payslip", mail);
         Assert.Contains("b@example.test", mail);
+        Assert.Contains("text/html", mail);
+        Assert.Contains("<p>Leave of <b>3 days</b> approved.</p>", mail);
     }
 }
