@@ -134,7 +134,7 @@ namespace inPICountService
                         EndDate = dtTill.ToString("yyyy.MM.dd");
                     }
 
-                    string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + EndDate + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + BeginDate + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + pName + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
+                    string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + XmlValue(EndDate) + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + XmlValue(BeginDate) + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService", "SM", rptParams, "");
 
@@ -226,7 +226,7 @@ namespace inPICountService
 
                     string EndDate = dtTill.ToString("yyyy.MM.dd");
 
-                    string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + EndDate + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + BeginDate + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + pName + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
+                    string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + XmlValue(EndDate) + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + XmlValue(BeginDate) + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService_RTM", "SM", rptParams, "");
 
@@ -253,7 +253,7 @@ namespace inPICountService
 
         [WebMethod(EnableSession = true)]
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
-        public void getDashboard(string pName, string pVendID, string pBDate, string pEDate)
+        public void getDashboard(string token, string pName, string pVendID, string pBDate, string pEDate)
         {
             Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
@@ -262,10 +262,17 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
+
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><VendID>" + pVendID + "</VendID><BeginDate>" + pBDate + "</BeginDate><EndDate>" + pEDate + "</EndDate></BusinessObject></NewDataSet>";
+                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
@@ -295,12 +302,12 @@ namespace inPICountService
                 }
                 else
                 {
-                    Context.Response.Write("{Error}");
+                    SendError(Int32.MaxValue, "Мэдээлэл олдсонгүй.");
                 }
             }
             catch (Exception ex)
             {
-                Context.Response.Write("{Error}");
+                SendError(Int32.MaxValue, ex.Message);
                 return;
             }
             finally
@@ -330,7 +337,7 @@ namespace inPICountService
                 isLogin = CheckLogin(token, out LoggedGlobals);
                 if (isLogin)
                 {
-                    string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><VendID>" + pVendID + "</VendID><BeginDate>" + pBDate + "</BeginDate><EndDate>" + pEDate + "</EndDate></BusinessObject></NewDataSet>";
+                    string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteQuery(token, "uspws_SEL_InvtBalance_WebService", "IN", smallTD, "");
                     if (result2.retType != 0)
@@ -365,7 +372,7 @@ namespace inPICountService
 
         [WebMethod(EnableSession = true)]
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
-        public void getWsPurchaseReturn(string pName, string pPReturnNo)
+        public void getWsPurchaseReturn(string token, string pName, string pPReturnNo)
         {
             Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
@@ -374,10 +381,17 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
+
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><PReturnNo>" + pPReturnNo + "</PReturnNo></BusinessObject></NewDataSet>";
+                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><PReturnNo>" + XmlValue(pPReturnNo) + "</PReturnNo></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
@@ -404,7 +418,7 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                Context.Response.Write("[]");
+                SendError(Int32.MaxValue, ex.Message);
                 return;
             }
             finally
@@ -420,7 +434,7 @@ namespace inPICountService
 
         [WebMethod(EnableSession = true)]
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
-        public void getCmTarifPaymentItem(string pName, string pTarifPaymentNo)
+        public void getCmTarifPaymentItem(string token, string pName, string pTarifPaymentNo)
         {
             Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
@@ -429,10 +443,17 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
+
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><TarifPaymentNo>" + pTarifPaymentNo + "</TarifPaymentNo></BusinessObject></NewDataSet>";
+                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><TarifPaymentNo>" + XmlValue(pTarifPaymentNo) + "</TarifPaymentNo></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
@@ -459,7 +480,7 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                Context.Response.Write("[]");
+                SendError(Int32.MaxValue, ex.Message);
                 return;
             }
             finally
@@ -475,7 +496,7 @@ namespace inPICountService
 
         [WebMethod(EnableSession = true)]
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
-        public void getTarifPayment(string pName, string pVendID, string pBDate, string pEDate)
+        public void getTarifPayment(string token, string pName, string pVendID, string pBDate, string pEDate)
         {
             Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
@@ -484,14 +505,21 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
+
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><VendID>" + pVendID + "</VendID><BeginDate>" + pBDate + "</BeginDate><EndDate>" + pEDate + "</EndDate></BusinessObject></NewDataSet>";
+                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [TERMINALERP] EXEC uspws_SEL_wsPurchaseReturn_WebService @smallTD,0,''";
+                command.CommandText = "USE [TERMINALERP] EXEC uspws_SEL_cmTarifPayment_WebService @smallTD,0,''";
                 command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
@@ -523,7 +551,7 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                Context.Response.Write("[]");
+                SendError(Int32.MaxValue, ex.Message);
                 return;
             }
             finally
@@ -539,7 +567,7 @@ namespace inPICountService
 
         [WebMethod(EnableSession = true)]
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
-        public void getInvtBalanceByInvt(string pName, string pInvtID, string pVendID, string pBDate, string pEDate)
+        public void getInvtBalanceByInvt(string token, string pName, string pInvtID, string pVendID, string pBDate, string pEDate)
         {
             Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
@@ -548,10 +576,17 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
+
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + pName + "</UserID><InvtID>" + pInvtID + "</InvtID><VendID>" + pVendID + "</VendID><BeginDate>" + pBDate + "</BeginDate><EndDate>" + pEDate + "</EndDate></BusinessObject></NewDataSet>";
+                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><InvtID>" + XmlValue(pInvtID) + "</InvtID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
@@ -580,7 +615,7 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                Context.Response.Write("[]");
+                SendError(Int32.MaxValue, ex.Message);
                 return;
             }
             finally
@@ -656,7 +691,7 @@ namespace inPICountService
                 isLogin = CheckLogin(token, out LoggedGlobals);
                 if (isLogin)
                 {
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + pEmpCode + "</EmpCode><SheetDate>" + pSheetdate + "</SheetDate><RegDate>" + pLast + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
+                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
 
                     if (result2.retType != 0)
                     {
@@ -697,10 +732,15 @@ namespace inPICountService
                                         "<MACAddress>" + ds.Tables[0].Rows[0]["MACAddress"].ToString() + "</MACAddress>" +
                                       "</hrEmpAcceptFinger>" +
                                       "<Permission>" +
-                                        "<UserID>" + pName + "</UserID>" +
+                                        "<UserID>" + XmlValue(pName) + "</UserID>" +
                                         "<CpnyID>SCC</CpnyID>" +
                                       "</Permission>" +
                                    "</NewDataSet>";
+                    }
+                    else
+                    {
+                        SendError(Int32.MaxValue, "Мэдээлэл олдсонгүй.");
+                        return;
                     }
 
                     result2 = ExecuteStoredProc(token, "usphr_Modify_FingerAllow", "SM", rptParams, "");
@@ -748,7 +788,7 @@ namespace inPICountService
                 isLogin = CheckLogin(token, out LoggedGlobals);
                 if (isLogin)
                 {
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + pEmpCode + "</EmpCode><SheetDate>" + pSheetdate + "</SheetDate><RegDate>" + pLast + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
+                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
                     if (result2.retType != 0)
                     {
                         SendResult(result2);
@@ -768,17 +808,22 @@ namespace inPICountService
                                                    "<CheckOut>" + ds.Tables[0].Rows[0]["CheckOut"].ToString() + "</CheckOut>" +
                                                    "<CheckInTime>" + ds.Tables[0].Rows[0]["CheckInTime"].ToString() + "</CheckInTime>" +
                                                    "<CheckOutTime>" + ds.Tables[0].Rows[0]["CheckOutTime"].ToString() + "</CheckOutTime>" +
-                                                   "<BReason>" + pReason + "</BReason>" +
+                                                   "<BReason>" + XmlValue(pReason) + "</BReason>" +
                                                    "<AcceptFingerNo>" + ds.Tables[0].Rows[0]["AcceptFingerNo"].ToString() + "</AcceptFingerNo>" +
-                                                   "<UserID>" + pName + "</UserID>" +
+                                                   "<UserID>" + XmlValue(pName) + "</UserID>" +
                                                    "<IPAddress>" + ds.Tables[0].Rows[0]["IPAddress"].ToString() + "</IPAddress>" +
                                                    "<MACAddress>" + ds.Tables[0].Rows[0]["MACAddress"].ToString() + "</MACAddress>" +
                                                "</hrEmpAcceptFinger>" +
                                                "<Permission>" +
-                                                   "<UserID>ADMIN</UserID>" +
+                                                   "<UserID>" + XmlValue(LoggedGlobals.UserID) + "</UserID>" +
                                                    "<CpnyID>SCC</CpnyID>" +
                                                "</Permission>" +
                                                "</NewDataSet>";
+                    }
+                    else
+                    {
+                        SendError(Int32.MaxValue, "Мэдээлэл олдсонгүй.");
+                        return;
                     }
 
                     result2 = ExecuteStoredProc(token, "usphr_Modify_FingerDeny", "SM", rptParams, "");
@@ -813,7 +858,7 @@ namespace inPICountService
                 isLogin = CheckLogin(token, out LoggedGlobals);
                 if (isLogin)
                 {
-                    string smallTD = "<NewDataSet><Table><UserID>" + pName + "</UserID></Table></NewDataSet>";
+                    string smallTD = "<NewDataSet><Table><UserID>" + XmlValue(pName) + "</UserID></Table></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteQuery(token, "HR_AcceptFinger_History", "SM", smallTD.ToString(), "");
                     if (result2.retType != 0)
@@ -850,11 +895,11 @@ namespace inPICountService
                 string XMLBO = "<NewDataSet>" +
                                     "<BusinessObject>" +
                                     "<FieldName>CustID</FieldName>" +
-                                    "<Value>" + CustID + "</Value>" +
+                                    "<Value>" + XmlValue(CustID) + "</Value>" +
                                     "</BusinessObject>" +
                                     "<BusinessObject>" +
                                     "<FieldName>Name</FieldName>" +
-                                    "<Value>" + Name + "</Value>" +
+                                    "<Value>" + XmlValue(Name) + "</Value>" +
                                     "</BusinessObject>" +
                                 "</NewDataSet>";
 

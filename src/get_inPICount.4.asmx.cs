@@ -213,8 +213,8 @@ namespace inPICountService
                                 default:
                                     // For other PRACTICAL products the category is read from the
                                     // contract's first product row. Every category uses IS00122
-                                    // and differs only in dispType. If the query fails, reportName
-                                    // stays empty and no report is sent.
+                                    // and differs only in dispType. If the query fails, its error
+                                    // is sent and reportName stays empty.
                                     res = ExecuteStoredProc(token, "uspis_SEL_ProductsByContractNo", "SM", string.Format("<NewDataSet><BusinessObject><FieldName>ContractNo</FieldName><Value>{0}</Value></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(contractNo)), "");
                                     if (res.retType == 0)
                                     {
@@ -243,6 +243,7 @@ namespace inPICountService
                                                 break;
                                         }
                                     }
+                                    else SendResult(res);
                                     break;
                             }
                             break;
@@ -728,11 +729,11 @@ namespace inPICountService
                 return;
             }
 
+            string basePath = CasePicsPath;
             if (ConnectSharedFolder(CasePicsPath))
             {
                 try
                 {
-                    string basePath = CasePicsPath;
                     CasePicsPath = Path.Combine(CasePicsPath, CaseNo);
                     // A CaseNo such as "..\x" would point outside the base folder and is rejected.
                     if (!IsInsideFolder(basePath, CasePicsPath))
@@ -746,9 +747,8 @@ namespace inPICountService
                 }
                 finally
                 {
-                    // CasePicsPath now names the case folder, not the connected base path, so this
-                    // disconnect is given a different path than the one connected.
-                    DisconnectSharedFolder(CasePicsPath);
+                    // The base path is the one connected; CasePicsPath now names the case folder.
+                    DisconnectSharedFolder(basePath);
                 }
             }
             else

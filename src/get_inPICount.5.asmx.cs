@@ -617,6 +617,11 @@ namespace inPICountService
         public void Get_Report(string key)
         {
             byte[] data = (byte[])HttpRuntime.Cache[key];
+            if (data == null)
+            {
+                SendError(int.MaxValue, "Мэдээлэл олдсонгүй.");
+                return;
+            }
 
             Context.Response.Clear();
             Context.Response.BinaryWrite(data);

@@ -37,6 +37,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -47,13 +48,13 @@ namespace inPICountService
                                   </BusinessObject>
                                   <BusinessObject>
                                     <FieldName>EndDate</FieldName>
-                                    <Value>2018.10.10</Value>
+                                    <Value>" + DateTime.Now.ToString("yyyy.MM.dd") + @"</Value>
                                   </BusinessObject>
                                   <BusinessObject>
                                     <FieldName>BeginDate</FieldName>
-                                    <Value>2018.01.01</Value>
+                                    <Value>" + DateTime.Now.ToString("yyyy") + @".01.01</Value>
                                   </BusinessObject>
-                                <Permission><ScreenID>IS00027</ScreenID><UserID>" + pName + "</UserID><CpnyID>BODI</CpnyID></Permission></NewDataSet>";
+                                <Permission><ScreenID>IS00027</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>" + XmlValue(_ERPConfig.Tables[0].Rows[0]["CpnyID"]) + "</CpnyID></Permission></NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinitySystem] EXEC uspis_BRWS_isContractSheet_Service @pWhere,0,''";
@@ -121,6 +122,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -143,13 +145,13 @@ namespace inPICountService
                                   </BusinessObject>
                                   <BusinessObject>
                                     <FieldName>EndDate</FieldName>
-                                    <Value>2018.10.15</Value>
+                                    <Value>" + DateTime.Now.ToString("yyyy.MM.dd") + @"</Value>
                                   </BusinessObject>
                                   <BusinessObject>
                                     <FieldName>BeginDate</FieldName>
-                                    <Value>2018.01.01</Value>
+                                    <Value>" + DateTime.Now.ToString("yyyy") + @".01.01</Value>
                                   </BusinessObject>
-                                <Permission><ScreenID>IS00021</ScreenID><UserID>" + pName + "</UserID><CpnyID>BODI</CpnyID></Permission></NewDataSet>";
+                                <Permission><ScreenID>IS00021</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>" + XmlValue(_ERPConfig.Tables[0].Rows[0]["CpnyID"]) + "</CpnyID></Permission></NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinityERP] EXEC uspis_SEL_isIndemnityList_Service @pWhere,0,''";
@@ -221,16 +223,17 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
                 String pWhere = @"<NewDataSet>
                                       <BusinessObject>
-                                        <FieldName>IndemnityNo</FieldName><Value>"+pIndemnityNo+@"</Value> </BusinessObject>
+                                        <FieldName>IndemnityNo</FieldName><Value>"+XmlValue(pIndemnityNo)+@"</Value> </BusinessObject>
                                         <BusinessObject>
-                                        <FieldName>Status</FieldName><Value>"+pStatus+@"</Value> </BusinessObject>
+                                        <FieldName>Status</FieldName><Value>"+XmlValue(pStatus)+@"</Value> </BusinessObject>
                                         <BusinessObject>
-                                        <FieldName>Reason</FieldName><Value>"+pReason+@"</Value> </BusinessObject>
+                                        <FieldName>Reason</FieldName><Value>"+XmlValue(pReason)+@"</Value> </BusinessObject>
                                   </NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
@@ -271,14 +274,15 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
                 
                 string pWhere = "<NewDataSet>" +
                                 "<isContract>" +
-                                    "<ContractNo>" + pContractNo + "</ContractNo>" +
-                                    "<SheetNo>" + pSheetNo + "</SheetNo>" +
-                                    "<IndemnityNo>" + pIndemnityNo + "</IndemnityNo>" +
+                                    "<ContractNo>" + XmlValue(pContractNo) + "</ContractNo>" +
+                                    "<SheetNo>" + XmlValue(pSheetNo) + "</SheetNo>" +
+                                    "<IndemnityNo>" + XmlValue(pIndemnityNo) + "</IndemnityNo>" +
                                 "</isContract>" +
                             "</NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
@@ -325,6 +329,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 string pMonthID ="";
                 switch (pMonth)
                 {
@@ -412,7 +417,7 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                String pWhere = @"<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + endDate + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + beginDate + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + pName + "</UserID><CpnyID>TELRIRIX</CpnyID></Permission></NewDataSet>";
+                String pWhere = @"<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + XmlValue(endDate) + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + XmlValue(beginDate) + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>TELRIRIX</CpnyID></Permission></NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinitySystem] EXEC uspts_SELECT_tsTimeSummaryWorkDay_MobileService @pWhere,0,''";
@@ -431,11 +436,11 @@ namespace inPICountService
 
                     string resultString3 = "";
                     if (dsTmp.Tables[1].Rows.Count > 0)
-                        resultString3 = ConvertDataTabletoString(dsTmp.Tables[1]);
+                        resultString3 = "\"TimeSheetDtl1\" : " + ConvertDataTabletoString(dsTmp.Tables[1]);
                     else
-                        resultString3 = GetJSONString(dsTmp.Tables[1]).Substring(1, GetJSONString(dsTmp.Tables[1]).Length - 3) + "[]]";
+                        resultString3 = GetJSONString(dsTmp.Tables[1]).Substring(1, GetJSONString(dsTmp.Tables[1]).Length - 3) + "[]";
 
-                    Context.Response.Write(resultString3);
+                    Context.Response.Write(resultString + "," + resultString3 + "}");
                 }
                 else
                     Context.Response.Write("{\"TimeSheetSummary1\" : [],\"TimeSheetDtl1\" : []}");
@@ -483,7 +488,7 @@ namespace inPICountService
                 if (CheckLogin(token, out pLogin))
                 {
                     String pWhere = @"<NewDataSet><Table>
-                                    <DepartmentID>" + pDepartmentID + @"</DepartmentID><EmpCode>" + pEmpCode + @"</EmpCode><SheetDate>" + pSheetDate + @"</SheetDate><ReasonID>" + pReasonID + @"</ReasonID><Reason>" + pReason + @"</Reason><CheckIn>" + psIsCheckIn + @"</CheckIn><CheckInTime>" + pCheckIn + @"</CheckInTime><CheckOut>" + psIsCheckOut + @"</CheckOut><CheckOutTime>" + pCheckOut + @"</CheckOutTime><Overtime>" + pOvertime +@"</Overtime><IsFullday>" + psIsfullday + @"</IsFullday><IsWithwage>" + psIswithwage + @"</IsWithwage><IsExcused>" + pIsExcused + @"</IsExcused><UserID>" + pName + @"</UserID><IPAddress>fe80::1dfd:9e7b:d0f6:d11e%11</IPAddress><MACAddress>7A:79:19:08:B9:EC</MACAddress></Table></NewDataSet>";
+                                    <DepartmentID>" + XmlValue(pDepartmentID) + @"</DepartmentID><EmpCode>" + XmlValue(pEmpCode) + @"</EmpCode><SheetDate>" + XmlValue(pSheetDate) + @"</SheetDate><ReasonID>" + XmlValue(pReasonID) + @"</ReasonID><Reason>" + XmlValue(pReason) + @"</Reason><CheckIn>" + psIsCheckIn + @"</CheckIn><CheckInTime>" + XmlValue(pCheckIn) + @"</CheckInTime><CheckOut>" + psIsCheckOut + @"</CheckOut><CheckOutTime>" + XmlValue(pCheckOut) + @"</CheckOutTime><Overtime>" + XmlValue(pOvertime) +@"</Overtime><IsFullday>" + psIsfullday + @"</IsFullday><IsWithwage>" + psIswithwage + @"</IsWithwage><IsExcused>" + XmlValue(pIsExcused) + @"</IsExcused><UserID>" + XmlValue(pName) + @"</UserID><IPAddress>fe80::1dfd:9e7b:d0f6:d11e%11</IPAddress><MACAddress>7A:79:19:08:B9:EC</MACAddress></Table></NewDataSet>";
                     CResult res = ExecuteStoredProc(token, "usphr_Modify_hrEmpAcceptFinger_MobileService", "SM", pWhere, "");
 
                     if (res.retType != 0)
@@ -553,10 +558,11 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
                 String pWhere = @"<NewDataSet><Table>
-                                    <EmpCode>" + pEmpCode + @"</EmpCode></Table></NewDataSet>";
+                                    <EmpCode>" + XmlValue(pEmpCode) + @"</EmpCode></Table></NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinitySystem] EXEC usphr_AcceptFinger_CheckInOut_MobileService @pWhere,0,''";
@@ -592,7 +598,7 @@ namespace inPICountService
         
         [WebMethod(EnableSession = true)]
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
-        public void getPrCalcList(string pDepartmentID,string pPropertyID, string pEmpCode, string pMonth, string pYear)
+        public void getPrCalcList(string token, string pDepartmentID,string pPropertyID, string pEmpCode, string pMonth, string pYear)
         {
             CResult cr = null;
             connection = new SqlConnection(connetionString);
@@ -600,6 +606,13 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+
+                CGlobalsERP LoggedGlobals;
+                if (!CheckLogin(token, out LoggedGlobals))
+                {
+                    SendError(101, "Дахин нэвтэрнэ үү.");
+                    return;
+                }
                 string pMonthID = "";
                 switch (pMonth)
                 {
@@ -642,7 +655,7 @@ namespace inPICountService
                 }
                 connection.Open();
                 isConnected = true;
-                String pWhere = @"<NewDataSet><BusinessObject><DepartmentID>"+ pDepartmentID +"</DepartmentID><CustomizePropertyID>01102</CustomizePropertyID><EmpCode>"+ pEmpCode + @"</EmpCode><SheetYear>"+ pYear + @"</SheetYear><SheetMonth>"+ pMonthID +"</SheetMonth></BusinessObject><Permission><UserID>ADMIN</UserID><CpnyID>TELRIRIX</CpnyID></Permission></NewDataSet>";
+                String pWhere = @"<NewDataSet><BusinessObject><DepartmentID>"+ XmlValue(pDepartmentID) +"</DepartmentID><CustomizePropertyID>01102</CustomizePropertyID><EmpCode>"+ XmlValue(pEmpCode) + @"</EmpCode><SheetYear>"+ XmlValue(pYear) + @"</SheetYear><SheetMonth>"+ pMonthID +"</SheetMonth></BusinessObject><Permission><UserID>" + XmlValue(LoggedGlobals.UserID) + "</UserID><CpnyID>TELRIRIX</CpnyID></Permission></NewDataSet>";
                 SqlDataAdapter objAdapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinitySystem] EXEC PR_GET_CalcList_MobileService @pWhere,0,''";

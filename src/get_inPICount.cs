@@ -150,6 +150,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -210,6 +211,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -237,7 +239,6 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                isConnected = false;
                 Context.Response.Write("{\"PICountNo\" : \"\",\"BatchNo\" : \"\",\"CpnyID\" : \"\",\"PerPost\" : \"\",\"TxnDate\" : \"\",\"TxnEmpCode\" : \"\",\"SiteID\" : \"\",\"CountType\" : \"\",\"CountMethod\" : \"\",\"CountMethodValue\" : \"\",\"CountSortBy\" : \"0\",\"TotalCountQty\" : \"0\",\"TotalCountedQty\" : \"0\",\"TotalVarianceQty\" : \"0\",\"TotalCountCost\" : \"0\",\"TotalVarianceCost\" : \"0\",\"Acct\" : \"\",\"Sub\" : \"\",\"Descr\" : \"\",\"Status\" : \"\",\"Rlsed\" : \"\",\"AdjustNo\" : \"\",\"CreatedProgID\" : \"\",\"CreatedDate\" : \"\",\"CreatedUserName\" : \"\",\"LastUpdate\" : \"\",\"LastUserName\" : \"\",\"IPAddress\" : \"\",\"MACAddress\" : \"\",\"RowStatus\" : \"LoginFailed\"}");
             }
             finally
@@ -263,6 +264,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -302,7 +304,6 @@ namespace inPICountService
             }
             catch (Exception ex)
             {
-                isConnected = false;
                 Context.Response.Write("{  \"CountEntity\":[  {  \"RowStatus\":\"LoginFailed\",\"PICountItemID\":\"\",\"PICountNo\":\"\",\"CpnyID\":\"\",\"BatchNo\":\"\",\"PIItemNo\":\"\",\"ItemNo\":\"\",\"InvtID\":\"\",\"BinCode\":\"\",\"BarCode\":\"\",\"Descr\":\"\",\"CountQty\":\"0\",\"AvgCost\":\"0\",\"CountTotalCost\":\"0\",\"UnitQty\":\"\",\"UnitID\":\"\",\"QtyPerUnit\":\"0\",\"CountedQty\":\"0\",\"VarianceQty\":\"0\",\"VarianceTotalCost\":\"\",\"Status\":\"\",\"ReasonTypeID\":\"\",\"ReasonTypeDescr\":\"\",\"BaseUnitID\":\"\",\"Cost\":\"0\",\"ExpireDate\":\"\",\"AvgTotalCost\":\"0\",\"MaterialType\":\"\",\"MaterialTypeName\":\"\",\"HStatus\":\"0\",\"StandardPrice\":\"0\"}]}");
             }
             finally
@@ -328,6 +329,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
 
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 PICountItem PICountEntity = ser.Deserialize<PICountItem>(pJsonData);
@@ -422,6 +424,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -482,6 +485,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 
@@ -508,13 +512,13 @@ namespace inPICountService
                                       </BusinessObject>
                                       <BusinessObject>
                                         <FieldName>EndDate</FieldName>
-                                        <Value>2018.10.02</Value>
+                                        <Value>" + DateTime.Now.ToString("yyyy.MM.dd") + @"</Value>
                                       </BusinessObject>
                                       <BusinessObject>
                                         <FieldName>BeginDate</FieldName>
-                                        <Value>2018.01.01</Value>
+                                        <Value>" + DateTime.Now.ToString("yyyy") + @".01.01</Value>
                                       </BusinessObject>
-                                    <Permission><ScreenID>IS00026</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>BODI</CpnyID></Permission></NewDataSet>";
+                                    <Permission><ScreenID>IS00026</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>" + XmlValue(_ERPConfig.Tables[0].Rows[0]["CpnyID"]) + "</CpnyID></Permission></NewDataSet>";
 
                 SqlDataAdapter sda = new SqlDataAdapter();
 
@@ -571,6 +575,7 @@ namespace inPICountService
             {
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
+                if (!CheckLogin(pName, pPassword)) throw new UnauthorizedAccessException();
                 connection.Open();
                 isConnected = true;
 

@@ -117,7 +117,7 @@ namespace inPICountService
             string fMail = "notify@mail.example";
             string smtp = "smtp.gmail.com";
             string port = "587";
-            string pass = "<smtp-password>";
+            string pass = "";
 
             try
             {
@@ -156,7 +156,7 @@ namespace inPICountService
                             smtpClient.UseDefaultCredentials = false;
                             smtpClient.Credentials = new System.Net.NetworkCredential(fMail.Trim(), pass);
                             smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
-                            smtpClient.EnableSsl = false;
+                            smtpClient.EnableSsl = dt.Select("ConstType = 'PRemail_EnableSSL'")[0]["ValueStr1"].ToString() == "Y";
                             smtpClient.Timeout = 90000;
                             smtpClient.SendCompleted += new SendCompletedEventHandler(smtp_SendCompleted);
                             smtpClient.Send(mail);
@@ -192,7 +192,7 @@ namespace inPICountService
                 ex.ToString();
             }
         }
-        public static bool isConnected = false;
+        public bool isConnected = false;
         public static string mVersion = "3.3.0.2";
         private static readonly object lockObj = new object();
         public bool checkLogin(string pName)
@@ -203,7 +203,7 @@ namespace inPICountService
                 connection = new SqlConnection(connetionString);
                 connection.Open();
                 isConnected = true;
-                string prm = "<DataSet>" + "<BusinessObject>" + "<FieldName>UserID</FieldName>" + "<Value>" + pName + "</Value></BusinessObject></DataSet>";
+                string prm = "<DataSet>" + "<BusinessObject>" + "<FieldName>UserID</FieldName>" + "<Value>" + XmlValue(pName) + "</Value></BusinessObject></DataSet>";
                 SqlDataAdapter adap = new SqlDataAdapter();
                 command = connection.CreateCommand();
                 command.CommandText = "USE [InfinitySystem] EXEC uspsm_chk_LoginInfo @prm,0,''";
@@ -236,7 +236,7 @@ namespace inPICountService
             _globals.Remote.Port = Convert.ToInt32(_ERPConfig.Tables[0].Rows[0]["Port"]);
             _globals.AppName = "InfinityERP";
             _globals.Remote.TimeOutSeconds = 10000000;
-            _globals.Remote.Key = "<remote-key>";
+            _globals.Remote.Key = _ERPConfig.Tables[0].Rows[0]["Key"].ToString();
             _globals.ProgID = "ERP";
             _globals.VersionID = mVersion;
             _globals.CompanyID = _ERPConfig.Tables[0].Rows[0]["CpnyID"].ToString();
@@ -328,6 +328,19 @@ namespace inPICountService
             return _globals != null;
         }
 
+        /// <summary>
+        /// Checks the name and password of the methods that take no token, through the same
+        /// application server sign-in as Login. Those methods answer a failed check from their catch.
+        /// </summary>
+        private bool CheckLogin(string pName, string pPassword)
+        {
+            if (!ReadConfig()) return false;
+            CGlobalsERP _globals = InitGlobals();
+            string strResult = AppServerLogin(_globals, pName, pPassword);
+            _globals.Remote.Disconnect();
+            return strResult == "success";
+        }
+
         private CResult ExecuteQuery(string token, string QueryID, string ModuleId, string XmlParams = "<NewDataSet/>", string ScreenID = "")
         {
             CGlobalsERP _globals;
@@ -336,7 +349,7 @@ namespace inPICountService
                 CResult ret;
                 string permissionParams = string.Format(
                     "<Permission><ScreenID>{0}</ScreenID><UserID>{1}</UserID><UserName>{2}</UserName><EmpCode>{3}</EmpCode><CpnyID>{4}</CpnyID></Permission></NewDataSet>",
-                    ScreenID, _globals.UserID, _globals.LoggedSysuser.EmpFLName, _globals.LoggedSysuser.EmpCode, _globals.CompanyID);
+                    XmlValue(ScreenID), XmlValue(_globals.UserID), XmlValue(_globals.LoggedSysuser.EmpFLName), XmlValue(_globals.LoggedSysuser.EmpCode), XmlValue(_globals.CompanyID));
                 if (XmlParams.Replace(" ", "").ToUpper() == "<NEWDATASET/>")
                     XmlParams = "<NewDataSet>" + permissionParams;
                 else
@@ -621,8 +634,8 @@ namespace inPICountService
 
                     for (int j = 0; j < dt.Columns.Count; j++)
                     {
-                        dt.Rows[i][j] = dt.Rows[i][j].ToString().Replace("'", "");
-                        objs = objs.Replace(dt.Columns[j] + j.ToString() + "¾", dt.Rows[i][j].ToString());
+                        string value = dt.Rows[i][j].ToString().Replace("'", "");
+                        objs = objs.Replace(dt.Columns[j].Caption + j.ToString() + "¾", HttpUtility.JavaScriptStringEncode(value));
                     }
                     sb.Append(objs + "},");
                 }

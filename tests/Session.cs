@@ -48,7 +48,8 @@ public class Smtp
     {
         var listener = new TcpListener(IPAddress.Loopback, port);
         listener.Start();
-        new Thread(() => { while (true) Serve(listener.AcceptTcpClient()); }) { IsBackground = true }.Start();
+        // A client that hangs up mid-session (as after a refused STARTTLS) ends only its own session.
+        new Thread(() => { while (true) try { Serve(listener.AcceptTcpClient()); } catch (IOException) { } }) { IsBackground = true }.Start();
     }
 
     void Serve(TcpClient client)
@@ -71,6 +72,7 @@ public class Smtp
                     writer.WriteLine("250 queued");
                 }
                 else if (command == "QUIT") { writer.WriteLine("221 bye"); return; }
+                else if (command == "STAR") writer.WriteLine("454 TLS not available");
                 else writer.WriteLine("250 ok");
             }
         }

@@ -92,6 +92,19 @@ public class TokenJobTests
         Assert.Contains("timesheet@insurer.example", mail);
         Assert.Contains("Timesheet Notification", mail);
 
+        // With PRemail_EnableSSL set to Y the notice needs TLS, which the test server does not offer.
+        string constants = Path.Combine(DataDir, "InfinitySystem", "smConstants.xml"), plain = File.ReadAllText(constants);
+        File.WriteAllText(constants, System.Text.RegularExpressions.Regex.Replace(plain, "(PRemail_EnableSSL<.*?<ValueStr1>)N", "$1Y", System.Text.RegularExpressions.RegexOptions.Singleline));
+        try
+        {
+            mails = Session.Mail.Messages.Count;
+            Data(Get("ModifyhrEmpAcceptFinger", ("token", Token), ("pName", "demo"), ("pPassword", ""), ("pDepartmentID", "D1"), ("pEmpCode", "E100"),
+                ("pSheetDate", "2024.02.06"), ("pCheckIn", "09:00"), ("pCheckOut", "18:00"), ("pReason", "forgot card"), ("pReasonID", "1"), ("pOvertime", "0"),
+                ("pIsfullday", "false"), ("pIswithwage", "true"), ("pIsExcused", "N"), ("pIsCheckIn", "true"), ("pIsCheckOut", "true"), ("pIsSendEmail", "true")));
+            Assert.Equal(mails, Session.Mail.Messages.Count);
+        }
+        finally { File.WriteAllText(constants, plain); }
+
         Write("InfinityERP", "HR_AcceptFinger", Table("t", "EmpCode", Row("E100"), Row("E101")));
         var requests = Data(Get("getTsTimeFingerRequest", ("token", Token), ("pName", "demo"), ("sheetdate", "")));
         Assert.Equal(new[] { "E100", "E101" }, Names(requests.GetProperty("Table"), "EmpCode"));
@@ -108,6 +121,7 @@ public class TokenJobTests
         var denied = Data(Get("getTsTimeFingerDeny", ("token", Token), ("pName", "demo"), ("pEmpCode", "E100"), ("pSheetdate", "2024.02.05"), ("pLast", "2024.02.05"), ("pReason", "no proof")));
         Assert.Equal("denied", denied.GetProperty("Table")[0].GetProperty("Result").GetString());
         Assert.Contains("<BReason>no proof</BReason><AcceptFingerNo>AF1</AcceptFingerNo>", LastCall("usphr_Modify_FingerDeny"));
+        Assert.Contains("<Permission><UserID>demo</UserID>", LastCall("usphr_Modify_FingerDeny"));
 
         Write("InfinityERP", "HR_AcceptFinger_History", Table("t", "SheetDate", Row("2024.02.05"), Row("2024.02.06")));
         var history = Data(Get("getTsTimeFingerHistory", ("token", Token), ("pName", "demo")));
