@@ -55,7 +55,7 @@ namespace inPICountService
 
                 CResult result = ExecuteQuery(token, "Web_employeeDoc", "HR", "<NewDataSet><BusinessObject><FieldName>EmpDocID</FieldName><Value>" + System.Security.SecurityElement.Escape(empDocID) + "</Value><FieldName>EmpCode</FieldName><Value>" + System.Security.SecurityElement.Escape(empCode) + "</Value></BusinessObject></NewDataSet>");
 
-                if (result.retType != 0)
+                if (result.retType != EReturnType.Success)
                 {
                     SendResult(result);
                     return;
@@ -86,7 +86,7 @@ namespace inPICountService
                 Shared.Library.CResult result = new Shared.Library.CResult();
                 Shared.Entity.CConnInfo conn = new Shared.Entity.CConnInfo();
                 result = userDC.EncryptPass(conn, new object[] { loginPassNew });
-                if (result.retType == 0)
+                if (result.retType == EReturnType.Success)
                 {
                     encryptPass = result.retData.ToString();
                 }
@@ -99,7 +99,7 @@ namespace inPICountService
                 }
                 string parameter = "<NewDataSet><BusinessObject><loginPassNew>" + System.Security.SecurityElement.Escape(encryptPass) + "</loginPassNew><EmpCode>" + System.Security.SecurityElement.Escape(empCode) + "</EmpCode></BusinessObject></NewDataSet>";
                 result = ExecuteStoredProc(token, "uspis_Update_LoginPass", "SM", parameter, "");
-                if (result.retType != 0)
+                if (result.retType != EReturnType.Success)
                 {
                     SendResult(result);
                     return;
@@ -274,7 +274,7 @@ namespace inPICountService
                 CUserAccess userLogin = new CUserAccess(_globals);
                 Shared.Library.CResult retValue = userLogin.Login(_globals.ProgID, _globals.CompanyID, _globals.LoggedTerminal.SiteID, _globals.LoggedTerminal.TerminalNo, _globals.SystemDate, uname, pass, _globals.ConnectionMode);
 
-                if (retValue.retType != 0) return retValue.retDesc;
+                if (retValue.retType != EReturnType.Success) return retValue.retDesc;
 
                 _globals.UserID = _globals.UserID.Trim();
                 _globals.LoggedTerminal.SiteNameMon = CShared.ToStr(((object[])retValue.retParams)[0]);
@@ -286,7 +286,7 @@ namespace inPICountService
 
                 Infinity.SM.C.Admin.CSysUserCont sysUser = new Infinity.SM.C.Admin.CSysUserCont(_globals);
                 retValue = sysUser.GetEntity(_globals.UserID);
-                if (retValue.retType != 0)
+                if (retValue.retType != EReturnType.Success)
                     return retValue.retDesc;
 
                 _globals.LoggedSysuser = (Infinity.SM.Entity.CSysUser)retValue.retData;
@@ -413,7 +413,7 @@ namespace inPICountService
                     System.Threading.Thread.Sleep(300);
                 }
                 DataRow[] drows = _Constants.Select("ConstType = '" + ConstType + "'");
-                return new CResult(0, "",
+                return new CResult(EReturnType.Success, "",
                     (drows.Length > 0 ? drows.CopyToDataTable() : _Constants.Clone())
                     .DefaultView.ToTable(ConstType, false, "ConstKey", "ValueNum", "ValueStr1", "ValueStr2"));
             }
@@ -427,7 +427,7 @@ namespace inPICountService
             if (CheckLogin(token, out _globals))
             {
                 CResult ret = ExecuteQuery(token, "SS_RPT_GetReport", "SM", "<NewDataSet><BusinessObject><ReportID>" + System.Security.SecurityElement.Escape(ReportID) + "</ReportID></BusinessObject></NewDataSet>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -451,7 +451,7 @@ namespace inPICountService
                 string objName = dsRpt.Tables[0].Rows[0]["ObjName"].ToString();
                 string objSchema = dsRpt.Tables[0].Rows[0]["ModuleName"].ToString();
                 ret = ExecuteStoredProc(token, objName, objSchema, XmlParam);
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -463,7 +463,7 @@ namespace inPICountService
                     ret = _globals.Remote.Execute("Infinity.Shared.S.Txn", "MobileServer", "GetReportStream", "", 200, new object[] { ReportID, fileName, "N", "SM" }, _globals.ConnectionMode);
                     System.Threading.Thread.Sleep(300);
                 }
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -507,7 +507,7 @@ namespace inPICountService
                         new object[] { "Download", new object[] { FilePath } });
                     System.Threading.Thread.Sleep(300);
                 }
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -533,7 +533,7 @@ namespace inPICountService
             if (CheckLogin(token, out _globals))
             {
                 CResult ret = ExecuteStoredProc(token, "uspsm_SEL_smScreenByFormNames", "SM", "<NewDataSet><smScreen><FormNames>" + System.Security.SecurityElement.Escape(formName[0]) + "</FormNames></smScreen></NewDataSet>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                     return ret;
 
                 DataSet ds;
@@ -564,7 +564,7 @@ namespace inPICountService
                     System.Threading.Thread.Sleep(300);
                 }
 
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                     return ret;
 
                 pers = (CPermissions)ret.retData;
@@ -602,7 +602,7 @@ namespace inPICountService
 
         private void SendData(object data)
         {
-            SendResult(new CResult(0, "", data));
+            SendResult(new CResult(EReturnType.Success, "", data));
         }
 
         public string GetJSONString(DataTable table)

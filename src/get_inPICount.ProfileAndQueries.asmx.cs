@@ -31,7 +31,7 @@ namespace inPICountService
                 DataSet retDs = new DataSet();
 
                 CResult ret = CheckPermissions(token);
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -40,7 +40,7 @@ namespace inPICountService
                 retDs.Tables.AddRange(ret.retData as DataTable[]);
 
                 ret = ExecuteQuery(token, "Web_EmpProfile", "SM", "<NewDataSet><BusinessObject><EmpCode>" + SecurityElement.Escape(EmpCode) + "</EmpCode></BusinessObject></NewDataSet>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -61,7 +61,7 @@ namespace inPICountService
                 retDs.Tables.Add(ds.Tables[5].DefaultView.ToTable("Skill"));
 
                 ret = ExecuteQuery(token, "HR_027", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -69,7 +69,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Department", false, "DepartmentID", "Descr"));
 
                 ret = ExecuteQuery(token, "SM_001", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -77,7 +77,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Company", false, "CpnyID", "CpnyName"));
 
                 ret = ExecuteQuery(token, "HR_002", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -85,7 +85,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("PosType", false, "PosTypeID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_170", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -93,7 +93,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("NDSHType", false, "NDSHTypeID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_093", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -101,7 +101,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Degree", false, "DegreeID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_010", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -109,7 +109,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Relation", false, "RelationID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_076", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -117,7 +117,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Country", false, "CountryID", "CountryName"));
 
                 ret = ExecuteQuery(token, "HR_072", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -126,7 +126,7 @@ namespace inPICountService
                 retDs.Tables.Add(cityDt);
 
                 ret = ExecuteQuery(token, "HR_073", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -135,7 +135,7 @@ namespace inPICountService
                 retDs.Tables.Add(soumDt);
 
                 ret = ExecuteQuery(token, "HR_074", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -143,7 +143,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Nationality", false, "NationalityID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_029", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -151,7 +151,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("SkillType", false, "SkillTypeID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_007", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -159,7 +159,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Profession", false, "ProfessionID", "Descr"));
 
                 ret = ExecuteQuery(token, "HR_008", "SM", "<NewDataSet/>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -167,7 +167,7 @@ namespace inPICountService
                 retDs.Tables.Add((ret.retData as DataSet).Tables[0].DefaultView.ToTable("Language", false, "LanguageID", "Descr"));
 
                 ret = GetSystemConstants(token, "hrEmp_Gender");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -175,7 +175,7 @@ namespace inPICountService
                 retDs.Tables.Add(ret.retData as DataTable);
 
                 ret = GetSystemConstants(token, "hrLanguage_Skill");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -544,7 +544,7 @@ namespace inPICountService
                     doc.Descendants().Where(e => e.IsEmpty).Remove();
 
                     CResult ret = ExecuteQuery(token, "Web_EmpMod", "SM", doc.ToString());
-                    if (ret.retType != 0)
+                    if (ret.retType != EReturnType.Success)
                     {
                         SendResult(ret);
                         return;
@@ -594,7 +594,7 @@ namespace inPICountService
                 DataSet retDs = new DataSet();
 
                 CResult ret = GetQueryDetail(token, QueryID);
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -648,7 +648,7 @@ namespace inPICountService
 
                 doc.Descendants().Where(e => e.IsEmpty).Remove();
                 CResult ret = ExecuteQuery(token, queryIDEl.Value, module, doc.ToString(), "WEB");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;
@@ -716,7 +716,7 @@ namespace inPICountService
                 if (!string.IsNullOrEmpty(recipient) && !string.IsNullOrEmpty(subject) && !string.IsNullOrEmpty(body))
                 {
                     CResult systemConstants = GetSystemConstants(token, "PRemail_from");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -724,7 +724,7 @@ namespace inPICountService
                     string from = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString();
 
                     systemConstants = GetSystemConstants(token, "PRemail_password");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -732,7 +732,7 @@ namespace inPICountService
                     string password = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString();
 
                     systemConstants = GetSystemConstants(token, "PRemail_SMTPHost");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -740,7 +740,7 @@ namespace inPICountService
                     string SMTPHost = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString();
 
                     systemConstants = GetSystemConstants(token, "PRemail_Port");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -748,7 +748,7 @@ namespace inPICountService
                     string Port = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString();
 
                     systemConstants = GetSystemConstants(token, "PRemail_TimeOut");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -756,7 +756,7 @@ namespace inPICountService
                     string TimeOut = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString();
 
                     systemConstants = GetSystemConstants(token, "PRemail_EnableSSL");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -764,7 +764,7 @@ namespace inPICountService
                     bool EnableSSL = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString() == "Y" ? true : false;
 
                     systemConstants = GetSystemConstants(token, "PRemail_UseDefCred");
-                    if (systemConstants.retType != 0)
+                    if (systemConstants.retType != EReturnType.Success)
                     {
                         SendResult(systemConstants);
                         return;
@@ -794,7 +794,7 @@ namespace inPICountService
                         }
                     }
 
-                    SendError(0, "Success");
+                    SendError(EReturnType.Success, "Success");
                 }
                 else
                     SendError(int.MaxValue, "Хүсэлт алдаатай байна.");
@@ -817,7 +817,7 @@ namespace inPICountService
                 }
 
                 CResult ret = ExecuteQuery(token, "HR_191", "SM", "<NewDataSet><BusinessObject><FieldName>DocumentFileNo</FieldName><Value>" + SecurityElement.Escape(documentFileNo) + "</Value></BusinessObject></NewDataSet>");
-                if (ret.retType != 0)
+                if (ret.retType != EReturnType.Success)
                 {
                     SendResult(ret);
                     return;

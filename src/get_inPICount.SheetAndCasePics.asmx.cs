@@ -41,7 +41,7 @@ namespace inPICountService
                 // Escape keeps characters such as < and & in the contract number from breaking the
                 // XML request.
                 CResult res = ExecuteQuery(token, "IS_026", "SM", string.Format("<NewDataSet><isContract><ContractNo>{0}</ContractNo></isContract></NewDataSet>", System.Security.SecurityElement.Escape(ContractNo)), "IS00015");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -145,7 +145,7 @@ namespace inPICountService
                     xData.Descendants().Where(e => e.IsEmpty).Remove();
 
                     var res = ExecuteQuery(token, "IS_025", "SM", xData.ToString(), "");
-                    if (res.retType != 0)
+                    if (res.retType != EReturnType.Success)
                     {
                         SendResult(res); return;
                     }
@@ -169,7 +169,7 @@ namespace inPICountService
 
                 var res = ExecuteQuery(token, "IS_045", "SM", xData.ToString(), "");
                 // A failure and a successful delete are both sent back as the query's result.
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -216,7 +216,7 @@ namespace inPICountService
                                     // and differs only in dispType. If the query fails, its error
                                     // is sent and reportName stays empty.
                                     res = ExecuteStoredProc(token, "uspis_SEL_ProductsByContractNo", "SM", string.Format("<NewDataSet><BusinessObject><FieldName>ContractNo</FieldName><Value>{0}</Value></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(contractNo)), "");
-                                    if (res.retType == 0)
+                                    if (res.retType == EReturnType.Success)
                                     {
                                         // Rows[0] throws when the contract has no product rows;
                                         // the outer catch then reports the message.
@@ -304,7 +304,7 @@ namespace inPICountService
                 DataTable dt;
 
                 CResult res = GetQueryDetail(token, "IS_043");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -314,7 +314,7 @@ namespace inPICountService
                 xData.Tables.Add(dt.DefaultView.ToTable("smQueryDetail"));
 
                 res = ExecuteQuery(token, "IS_020", "SM", "<NewDataSet/>", "");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -323,7 +323,7 @@ namespace inPICountService
                 xData.Tables.Add(dt);
 
                 res = GetSystemConstants(token, "isContract_Status");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -381,7 +381,7 @@ namespace inPICountService
                 xData.Descendants().Where(e => e.IsEmpty).Remove();
 
                 var res = ExecuteQuery(token, "IS_043", "SM", xData.ToString(), "IS00027");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -495,7 +495,7 @@ namespace inPICountService
                 if (!CheckAutoSheetNo(token, new[] { xContractItem })) return false;
 
                 res = ExecuteQuery(token, "uspis_SEL_isGZDType", "SM", "<NewDataSet/>", "");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return false;
                 }
@@ -761,7 +761,7 @@ namespace inPICountService
         private string GetCasePicsPath(string token)
         {
             CResult res = ExecuteQuery(token, "IS_135", "IN", "<NewDataSet/>", "");
-            if (res.retType != 0)
+            if (res.retType != EReturnType.Success)
             {
                 SendResult(res);
                 return "";
@@ -840,7 +840,7 @@ namespace inPICountService
                 DataTable dt;
 
                 CResult res = CheckPermissions(token);
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -848,7 +848,7 @@ namespace inPICountService
                 xData.Tables.AddRange(res.retData as DataTable[]);
 
                 res = ExecuteQuery(token, "HR_027", "SM", "<NewDataSet/>", "WEB");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -856,7 +856,7 @@ namespace inPICountService
                 xData.Tables.Add(dt);
 
                 res = ExecuteQuery(token, "HR_002", "SM", "<NewDataSet/>", "WEB");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }
@@ -864,7 +864,7 @@ namespace inPICountService
                 xData.Tables.Add(dt);
 
                 res = GetSystemConstants(token, "hrEmp_Status");
-                if (res.retType != 0)
+                if (res.retType != EReturnType.Success)
                 {
                     SendResult(res); return;
                 }

@@ -138,7 +138,7 @@ namespace inPICountService
 
                     Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService", "SM", rptParams, "");
 
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -230,7 +230,7 @@ namespace inPICountService
 
                     Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService_RTM", "SM", rptParams, "");
 
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -340,7 +340,7 @@ namespace inPICountService
                     string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteQuery(token, "uspws_SEL_InvtBalance_WebService", "IN", smallTD, "");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -657,7 +657,7 @@ namespace inPICountService
                     string smallTD = "<NewDataSet><Table><SheetDate>" + sDate + "</SheetDate><SheetDateEnd>" + eDate + "</SheetDateEnd></Table></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteStoredProc(token, "HR_AcceptFinger", "SM", smallTD, "WEB");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -693,7 +693,7 @@ namespace inPICountService
                 {
                     Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
 
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -744,7 +744,7 @@ namespace inPICountService
                     }
 
                     result2 = ExecuteStoredProc(token, "usphr_Modify_FingerAllow", "SM", rptParams, "");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -789,7 +789,7 @@ namespace inPICountService
                 if (isLogin)
                 {
                     Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -827,7 +827,7 @@ namespace inPICountService
                     }
 
                     result2 = ExecuteStoredProc(token, "usphr_Modify_FingerDeny", "SM", rptParams, "");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -861,7 +861,7 @@ namespace inPICountService
                     string smallTD = "<NewDataSet><Table><UserID>" + XmlValue(pName) + "</UserID></Table></NewDataSet>";
 
                     Shared.Library.CResult result2 = ExecuteQuery(token, "HR_AcceptFinger_History", "SM", smallTD.ToString(), "");
-                    if (result2.retType != 0)
+                    if (result2.retType != EReturnType.Success)
                     {
                         SendResult(result2);
                         return;
@@ -905,7 +905,7 @@ namespace inPICountService
 
                 CResult cr = ExecuteQuery(token, "uspar_GET_ContractCustomer", "SM", XMLBO, "");
 
-                if (cr.retType != 0)
+                if (cr.retType != EReturnType.Success)
                 {
                     // Error
                     SendResult(cr);

@@ -491,7 +491,7 @@ namespace inPICountService
                                     <DepartmentID>" + XmlValue(pDepartmentID) + @"</DepartmentID><EmpCode>" + XmlValue(pEmpCode) + @"</EmpCode><SheetDate>" + XmlValue(pSheetDate) + @"</SheetDate><ReasonID>" + XmlValue(pReasonID) + @"</ReasonID><Reason>" + XmlValue(pReason) + @"</Reason><CheckIn>" + psIsCheckIn + @"</CheckIn><CheckInTime>" + XmlValue(pCheckIn) + @"</CheckInTime><CheckOut>" + psIsCheckOut + @"</CheckOut><CheckOutTime>" + XmlValue(pCheckOut) + @"</CheckOutTime><Overtime>" + XmlValue(pOvertime) +@"</Overtime><IsFullday>" + psIsfullday + @"</IsFullday><IsWithwage>" + psIswithwage + @"</IsWithwage><IsExcused>" + XmlValue(pIsExcused) + @"</IsExcused><UserID>" + XmlValue(pName) + @"</UserID><IPAddress>fe80::1dfd:9e7b:d0f6:d11e%11</IPAddress><MACAddress>7A:79:19:08:B9:EC</MACAddress></Table></NewDataSet>";
                     CResult res = ExecuteStoredProc(token, "usphr_Modify_hrEmpAcceptFinger_MobileService", "SM", pWhere, "");
 
-                    if (res.retType != 0)
+                    if (res.retType != EReturnType.Success)
                     {
                         SendResult(res);
                         return;

@@ -80,7 +80,7 @@ namespace inPICountService
 
                 CResult pResult = ExecuteStoredProc(token, "uspsm_SEL_smMaiMenu_Web", "SM", "<NewDataSet><User><UserID>" + pGlobals.LoggedSysuser.UserID + "</UserID></User></NewDataSet>", "");
 
-                if (pResult.retType != ResultType.Success)
+                if (pResult.retType != EReturnType.Success)
                 {
                     SendResult(pResult);
                     return;

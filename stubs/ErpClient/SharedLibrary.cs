@@ -37,12 +37,6 @@ namespace Shared.Library
         public const int Success = 0;
     }
 
-    /// <summary>The retType of a call that succeeded.</summary>
-    public static class ResultType
-    {
-        public const int Success = EReturnType.Success;
-    }
-
     public static class CShared
     {
         public static string ToStr(this object value)
