@@ -49,7 +49,7 @@ namespace inPICountService
                     return "[{\"Status\" : \"unSuccess\"}]";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return "[{\"Status\" : \"unSuccess\"}]";
             }
@@ -68,7 +68,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getTsTimeSummaryMonth(string token, string pName, string pPassword, string pMonth, string pYear, string EndDate, string BeginDate)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
 
             try
@@ -163,7 +162,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getTsTimeSummaryMonth_RTM(string token, string pName, string pPassword, string pMonth, string pYear)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
 
             try
@@ -255,7 +253,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getDashboard(string token, string pName, string pVendID, string pBDate, string pEDate)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {
@@ -325,7 +322,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getInvtBalance(string token, string pName, string pVendID, string pBDate, string pEDate)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {
@@ -374,7 +370,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getWsPurchaseReturn(string token, string pName, string pPReturnNo)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {
@@ -403,7 +398,6 @@ namespace inPICountService
                 ds.Tables[0].TableName = "table1";
 
                 string graphFirst = "";
-                string graphSecond = "";
 
                 if (ds.Tables[0].Rows.Count != 0)
                 {
@@ -436,7 +430,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getCmTarifPaymentItem(string token, string pName, string pTarifPaymentNo)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {
@@ -465,7 +458,6 @@ namespace inPICountService
                 ds.Tables[0].TableName = "table1";
 
                 string graphFirst = "";
-                string graphSecond = "";
 
                 if (ds.Tables[0].Rows.Count != 0)
                 {
@@ -498,7 +490,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getTarifPayment(string token, string pName, string pVendID, string pBDate, string pEDate)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {
@@ -533,7 +524,6 @@ namespace inPICountService
                 string graphSecond = "";
                 string graphThird = "";
                 string graphFourth = "";
-                string graphFifth = "";
 
                 if (ds.Tables.Count != 0)
                 {
@@ -569,7 +559,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getInvtBalanceByInvt(string token, string pName, string pInvtID, string pVendID, string pBDate, string pEDate)
         {
-            Shared.Library.CResult result = null;
             connection = new System.Data.SqlClient.SqlConnection(connetionString);
             try
             {

@@ -31,7 +31,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void getIsContractSheetInfo(string pName, string pPassword)
         {
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -116,7 +115,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void getIsIndemnityInfo(string pName, string pPassword)
         {
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -217,7 +215,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void Update_IndemnityStatus(string pName, string pPassword, string pIndemnityNo, string pStatus, string pReason)
         {
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -268,7 +265,6 @@ namespace inPICountService
         public void getIsIndemnityHistory(string pName, string pPassword, string pContractNo, string pSheetNo, string pIndemnityNo)
         {
 
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -322,7 +318,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void getTsTimeSummaryWorkDay(string pName, string pPassword, string pMonth, string pYear)
         {
-            CResult cr = null;
             string connectionEss = System.Configuration.ConfigurationManager.ConnectionStrings["connectionEss"].ConnectionString;
             connection = new SqlConnection(connectionEss);
             try
@@ -471,8 +466,6 @@ namespace inPICountService
                                                 ,string pSheetDate,string pCheckIn,string pCheckOut,string pReason,string pReasonID
                                                 ,int pOvertime, string pIsfullday, string pIswithwage, string pIsExcused, string pIsCheckIn, string pIsCheckOut, string pIsSendEmail)
         {
-            CResult cr = null;
-
             string psIsfullday = "N", psIswithwage = "N", psIsCheckIn = "N", psIsCheckOut = "N";
             if (pIsfullday.ToString() == "true") psIsfullday = "Y";
             if (pIswithwage.ToString() == "true") psIswithwage = "Y";
@@ -532,7 +525,7 @@ namespace inPICountService
                         "<td>"+ pReason +"</td>" +
                         "</tr>" +
                         "</table>";
-                        bool sendRes = sendEmail(pHTML);
+                        sendEmail(pHTML);
                     }
 
                     SendResult(res);
@@ -552,7 +545,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void CheckOutInFinger(string pName, string pPassword, string pEmpCode)
         {
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -600,7 +592,6 @@ namespace inPICountService
         [System.Web.Script.Services.ScriptMethod(UseHttpGet = true, ResponseFormat = System.Web.Script.Services.ResponseFormat.Json)]
         public void getPrCalcList(string token, string pDepartmentID,string pPropertyID, string pEmpCode, string pMonth, string pYear)
         {
-            CResult cr = null;
             connection = new SqlConnection(connetionString);
             try
             {

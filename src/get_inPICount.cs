@@ -142,10 +142,7 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getPICountItemBarCode(string pName, string pPassword, string pCountNo, string pBarcode)
         {
-            CResult pResult = null;
-            
             connection = new SqlConnection(connetionString1);
-            DataTable _table = new DataTable();
             try
             {
                 Context.Response.Clear();
@@ -184,7 +181,7 @@ namespace inPICountService
                 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{  \"CountEntity\":[  {  \"RowStatus\":\"LoginFailed\",\"PICountItemID\":\"\",\"PICountNo\":\"\",\"CpnyID\":\"\",\"BatchNo\":\"\",\"PIItemNo\":\"\",\"ItemNo\":\"\",\"InvtID\":\"\",\"BinCode\":\"\",\"BarCode\":\"\",\"Descr\":\"\",\"CountQty\":\"0\",\"AvgCost\":\"0\",\"CountTotalCost\":\"0\",\"UnitQty\":\"0\",\"UnitID\":\"\",\"QtyPerUnit\":\"0\",\"CountedQty\":\"0\",\"VarianceQty\":\"0\",\"VarianceTotalCost\":\"\",\"Status\":\"\",\"ReasonTypeID\":\"\",\"ReasonTypeDescr\":\"\",\"BaseUnitID\":\"\",\"Cost\":\"0\",\"ExpireDate\":\"\",\"AvgTotalCost\":\"\",\"MaterialType\":\"\",\"MaterialTypeName\":\"\",\"HStatus\":\"0\",\"StandardPrice\":\"10\"}]}");
             }
@@ -204,8 +201,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getPICountHeader(string pName, string pPassword, string pCountNo)
         {
-            CResult pResult = null;
-
             connection = new SqlConnection(connetionString1);
             try
             {
@@ -237,7 +232,7 @@ namespace inPICountService
                 }
                 else Context.Response.Write("{\"CountEntity\":[]}");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{\"PICountNo\" : \"\",\"BatchNo\" : \"\",\"CpnyID\" : \"\",\"PerPost\" : \"\",\"TxnDate\" : \"\",\"TxnEmpCode\" : \"\",\"SiteID\" : \"\",\"CountType\" : \"\",\"CountMethod\" : \"\",\"CountMethodValue\" : \"\",\"CountSortBy\" : \"0\",\"TotalCountQty\" : \"0\",\"TotalCountedQty\" : \"0\",\"TotalVarianceQty\" : \"0\",\"TotalCountCost\" : \"0\",\"TotalVarianceCost\" : \"0\",\"Acct\" : \"\",\"Sub\" : \"\",\"Descr\" : \"\",\"Status\" : \"\",\"Rlsed\" : \"\",\"AdjustNo\" : \"\",\"CreatedProgID\" : \"\",\"CreatedDate\" : \"\",\"CreatedUserName\" : \"\",\"LastUpdate\" : \"\",\"LastUserName\" : \"\",\"IPAddress\" : \"\",\"MACAddress\" : \"\",\"RowStatus\" : \"LoginFailed\"}");
             }
@@ -257,8 +252,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getPICount(string pName, string pPassword, string pCountNo)
         {
-            CResult pResult = null;
-
             connection = new SqlConnection(connetionString1);
             try
             {
@@ -302,7 +295,7 @@ namespace inPICountService
                     Context.Response.Write("{\"CountEntity\":[]}");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{  \"CountEntity\":[  {  \"RowStatus\":\"LoginFailed\",\"PICountItemID\":\"\",\"PICountNo\":\"\",\"CpnyID\":\"\",\"BatchNo\":\"\",\"PIItemNo\":\"\",\"ItemNo\":\"\",\"InvtID\":\"\",\"BinCode\":\"\",\"BarCode\":\"\",\"Descr\":\"\",\"CountQty\":\"0\",\"AvgCost\":\"0\",\"CountTotalCost\":\"0\",\"UnitQty\":\"\",\"UnitID\":\"\",\"QtyPerUnit\":\"0\",\"CountedQty\":\"0\",\"VarianceQty\":\"0\",\"VarianceTotalCost\":\"\",\"Status\":\"\",\"ReasonTypeID\":\"\",\"ReasonTypeDescr\":\"\",\"BaseUnitID\":\"\",\"Cost\":\"0\",\"ExpireDate\":\"\",\"AvgTotalCost\":\"0\",\"MaterialType\":\"\",\"MaterialTypeName\":\"\",\"HStatus\":\"0\",\"StandardPrice\":\"0\"}]}");
             }
@@ -322,7 +315,6 @@ namespace inPICountService
         public void setPICountItemQty(string pName, string pPassword, string pCountNo, string pJsonData)
         {
 
-            CResult pResult = null;            
             connection = new SqlConnection(connetionString1);
 
             try
@@ -397,7 +389,7 @@ namespace inPICountService
                                      }));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{  \"CountEntity\":[  {  \"RowStatus\":\"LoginFailed\",\"PICountItemID\":\"\",\"PICountNo\":\"\",\"CpnyID\":\"\",\"BatchNo\":\"\",\"PIItemNo\":\"\",\"ItemNo\":\"\",\"InvtID\":\"\",\"BinCode\":\"\",\"BarCode\":\"\",\"Descr\":\"\",\"CountQty\":\"0\",\"AvgCost\":\"0\",\"CountTotalCost\":\"0\",\"UnitQty\":\"0\",\"UnitID\":\"\",\"QtyPerUnit\":\"0\",\"CountedQty\":\"0\",\"VarianceQty\":\"0\",\"VarianceTotalCost\":\"\",\"Status\":\"\",\"ReasonTypeID\":\"\",\"ReasonTypeDescr\":\"\",\"BaseUnitID\":\"\",\"Cost\":\"0\",\"ExpireDate\":\"\",\"AvgTotalCost\":\"\",\"MaterialType\":\"\",\"MaterialTypeName\":\"\",\"HStatus\":\"0\",\"StandardPrice\":\"10\"}]}");
             }
@@ -417,8 +409,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getInInventoryInfo(string pName, string pPassword, string pBarCode)
         {
-            CResult pResult = null;
-
             connection = new SqlConnection(connetionString1);
             try
             {
@@ -459,7 +449,7 @@ namespace inPICountService
                 else Context.Response.Write("{\"CountEntity\":[]}");
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{   \"Inventory\":[   {   \"InvtID\":\"LoginFailed\", \"BarCode\":\"\", \"Descr\":\"\", \"BaseUnitID\":\"\", \"PrimaryBinCode\":\"\", \"VendID\":\"\", \"MaterialType\":\"\", \"VendName\":\"\", \"MaterialName\":\"\", \"POPrice\":\"0\",\"HandTotalQty\":\"0\"}   ], \"InventoryDetail\":[   {  \"SiteID\":\"00\",\"StandardPrice\":\"17500\",\"HandQty\":\"0\",\"SpecialPrice\":\"0\", \"SiteName\":\"Center\",\"ZoneID\":\"\"}]}");
             }
@@ -479,7 +469,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void getInInsuranceInfo(string pName, string pPassword)
         {
-            CResult pResult = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -549,7 +538,7 @@ namespace inPICountService
                 else Context.Response.Write("{\"InsuranceEntity\" : [],\"ContractStatus\" : []}");
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{\"InsuranceEntity\" : [{\"ActualAmt\" : \"10500000000\",\"PremiumAmt\" : \"4458300.00\",\"PaidAmt\" : \"4458300.0000\",\"DiffAmt\" : \"0.00\",\"ContractNo\" : \"LoginFailed\",\"ContractDate\" : \"2018.05.25\",\"SiteID\" : \"14\",\"AgentName\" : \"Тест агент\",\"StatusName\" : \"Хуульч хүлээлт\",\"CustName\" : \"ТЕСТ ХАРИЛЦАГЧ ХК\",\"ContractAmt\" : \"4458300.00\",\"ProductName\" : \"Жишээ эрүүл мэндийн даатгал\",\"ItemCount\" : \"1\",\"ProductID\" : \"2002\"}],\"ContractStatus\" : [{\"Status\" : \"H\",\"StatusName\" : \"Гэрээлж байна\"}]}");
             }
@@ -569,7 +558,6 @@ namespace inPICountService
         [ScriptMethod(UseHttpGet = true, ResponseFormat = ResponseFormat.Json)]
         public void Update_InsuranceStatus(string pName, string pPassword, string pContractNo, string pStatus)
         {
-            CResult pResult = null;
             connection = new SqlConnection(connetionString);
             try
             {
@@ -604,7 +592,7 @@ namespace inPICountService
                 
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 Context.Response.Write("{\"InsuranceEntity\" : [{\"ActualAmt\" : \"10500000000\",\"PremiumAmt\" : \"4458300.00\",\"PaidAmt\" : \"4458300.0000\",\"DiffAmt\" : \"0.00\",\"ContractNo\" : \"LoginFailed\",\"ContractDate\" : \"2018.05.25\",\"SiteID\" : \"14\",\"AgentName\" : \"Тест агент\",\"StatusName\" : \"Хуульч хүлээлт\",\"CustName\" : \"ТЕСТ ХАРИЛЦАГЧ ХК\",\"ContractAmt\" : \"4458300.00\",\"ProductName\" : \"Жишээ эрүүл мэндийн даатгал\",\"ItemCount\" : \"1\",\"ProductID\" : \"2002\"}],\"ContractStatus\" : [{\"Status\" : \"H\",\"StatusName\" : \"Гэрээлж байна\"}]}");
             }
