@@ -83,9 +83,8 @@ namespace inPICountService
             {
                 string encryptPass = "";
                 CSysUserDC userDC = new CSysUserDC();
-                Shared.Library.CResult result = new Shared.Library.CResult();
                 Shared.Entity.CConnInfo conn = new Shared.Entity.CConnInfo();
-                result = userDC.EncryptPass(conn, new object[] { loginPassNew });
+                Shared.Library.CResult result = userDC.EncryptPass(conn, new object[] { loginPassNew });
                 if (result.retType == EReturnType.Success)
                 {
                     encryptPass = result.retData.ToString();
@@ -113,7 +112,7 @@ namespace inPICountService
         }
         public bool sendEmail(string pData)
         {
-            DataTable dt = new System.Data.DataTable();
+            DataTable dt;
             string fMail = "notify@mail.example";
             string smtp = "smtp.gmail.com";
             string port = "587";
@@ -433,8 +432,7 @@ namespace inPICountService
                     return;
                 }
 
-                DataSet dsRpt;
-                dsRpt = ret.retData as DataSet;
+                DataSet dsRpt = ret.retData as DataSet;
                 if (dsRpt == null || dsRpt.Tables.Count == 0)
                 {
                     SendError(int.MaxValue, "Тайлангийн мэдээллийг авахад алдаа гарлаа.");
@@ -536,8 +534,7 @@ namespace inPICountService
                 if (ret.retType != EReturnType.Success)
                     return ret;
 
-                DataSet ds;
-                ds = ret.retData as DataSet;
+                DataSet ds = ret.retData as DataSet;
                 if (ds == null || ds.Tables.Count < 1)
                     return new CResult(int.MaxValue, "Эрхийн тохиргоог татахад алдаа гарлаа.");
 
@@ -605,12 +602,10 @@ namespace inPICountService
             SendResult(new CResult(EReturnType.Success, "", data));
         }
 
-        public string GetJSONString(DataTable table)
+        public string GetJSONString(DataTable dt)
         {
             try
             {
-                DataTable dt = new DataTable();
-                dt = table;
                 StringBuilder sbColumns = new StringBuilder(dt.Columns.Count * 5);
 
                 for (int i = 0; i < dt.Columns.Count; i++)

@@ -761,7 +761,7 @@ namespace inPICountService
                         SendResult(systemConstants);
                         return;
                     }
-                    bool EnableSSL = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString() == "Y" ? true : false;
+                    bool EnableSSL = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString() == "Y";
 
                     systemConstants = GetSystemConstants(token, "PRemail_UseDefCred");
                     if (systemConstants.retType != EReturnType.Success)
@@ -769,7 +769,7 @@ namespace inPICountService
                         SendResult(systemConstants);
                         return;
                     }
-                    bool UseDefCred = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString() == "Y" ? true : false;
+                    bool UseDefCred = (systemConstants.retData as DataTable).Rows[0]["ValueStr1"].ToString() == "Y";
 
                     using (var mailMessage = new MailMessage())
                     {

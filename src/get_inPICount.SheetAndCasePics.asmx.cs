@@ -515,7 +515,7 @@ namespace inPICountService
                         SendError(int.MaxValue, "Даатгалын төрөл мэдээллийг сонгоно уу.");
                         return false;
                     }
-                    if (xContractItem.Element("PackageType").Value.ToString() == "")
+                    if (xContractItem.Element("PackageType").Value == "")
                     {
                         SendError(int.MaxValue, "Даатгуулах бүлэг мэдээллийг сонгоно уу.");
                         return false;

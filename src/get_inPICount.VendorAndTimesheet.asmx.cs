@@ -28,11 +28,11 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><isContract><ContractNo>231</ContractNo><SheetNo>21</SheetNo><IndemnityNo>12</IndemnityNo></isContract></NewDataSet>";
+                string strXMLPara = "<NewDataSet><isContract><ContractNo>231</ContractNo><SheetNo>21</SheetNo><IndemnityNo>12</IndemnityNo></isContract></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [InfinityERP] EXEC uspin_SEL_MainMenu N'" + smallTD + "',0,''";
+                command.CommandText = "USE [InfinityERP] EXEC uspin_SEL_MainMenu N'" + strXMLPara + "',0,''";
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -72,11 +72,8 @@ namespace inPICountService
 
             try
             {
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
                     Context.Response.Clear();
                     Context.Response.ContentType = "application/json";
@@ -122,7 +119,7 @@ namespace inPICountService
                             break;
                     }
 
-                    if (EndDate.ToString() == "" && BeginDate.ToString() == "")
+                    if (EndDate == "" && BeginDate == "")
                     {
                         BeginDate = pYear + "." + bMonth + ".01";
 
@@ -135,15 +132,15 @@ namespace inPICountService
 
                     string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + XmlValue(EndDate) + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + XmlValue(BeginDate) + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
 
-                    Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService", "SM", rptParams, "");
+                    Shared.Library.CResult result = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService", "SM", rptParams, "");
 
-                    if (result2.retType != EReturnType.Success)
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -166,11 +163,8 @@ namespace inPICountService
 
             try
             {
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
                     Context.Response.Clear();
                     Context.Response.ContentType = "application/json";
@@ -226,15 +220,15 @@ namespace inPICountService
 
                     string rptParams = "<NewDataSet><BusinessObject><FieldName>EndDate</FieldName><Value>" + XmlValue(EndDate) + "</Value></BusinessObject><BusinessObject><FieldName>BeginDate</FieldName><Value>" + XmlValue(BeginDate) + "</Value></BusinessObject><Permission><ScreenID>TS20004</ScreenID><UserID>" + XmlValue(pName) + "</UserID><CpnyID>SCC</CpnyID></Permission></NewDataSet>";
 
-                    Shared.Library.CResult result2 = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService_RTM", "SM", rptParams, "");
+                    Shared.Library.CResult result = ExecuteStoredProc(token, "uspts_GET_tsTimeSummaryMonth_MobileService_RTM", "SM", rptParams, "");
 
-                    if (result2.retType != EReturnType.Success)
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -269,12 +263,12 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
+                string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_Dashboard_WebService @smallTD,0,''";
-                command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
+                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_Dashboard_WebService @pXml,0,''";
+                command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -328,23 +322,19 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
-                    string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
+                    string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspws_SEL_InvtBalance_WebService", "IN", smallTD, "");
-                    if (result2.retType != EReturnType.Success)
+                    Shared.Library.CResult result = ExecuteQuery(token, "uspws_SEL_InvtBalance_WebService", "IN", strXMLPara, "");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    DataSet ds = new DataSet();
-
-                    ds = result2.retData as DataSet;
+                    DataSet ds = result.retData as DataSet;
 
                     ds.Tables[0].TableName = "table1";
                     ds.Tables[1].TableName = "table2";
@@ -386,12 +376,12 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><PReturnNo>" + XmlValue(pPReturnNo) + "</PReturnNo></BusinessObject></NewDataSet>";
+                string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><PReturnNo>" + XmlValue(pPReturnNo) + "</PReturnNo></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_wsPurchaseReturn_WebService @smallTD,0,''";
-                command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
+                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_wsPurchaseReturn_WebService @pXml,0,''";
+                command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -446,12 +436,12 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><TarifPaymentNo>" + XmlValue(pTarifPaymentNo) + "</TarifPaymentNo></BusinessObject></NewDataSet>";
+                string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><TarifPaymentNo>" + XmlValue(pTarifPaymentNo) + "</TarifPaymentNo></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_cmTarifPaymentItem_WebService @smallTD,0,''";
-                command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
+                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_cmTarifPaymentItem_WebService @pXml,0,''";
+                command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -506,12 +496,12 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
+                string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [TERMINALERP] EXEC uspws_SEL_cmTarifPayment_WebService @smallTD,0,''";
-                command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
+                command.CommandText = "USE [TERMINALERP] EXEC uspws_SEL_cmTarifPayment_WebService @pXml,0,''";
+                command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -575,12 +565,12 @@ namespace inPICountService
                 connection.Open();
                 isConnected = true;
 
-                string smallTD = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><InvtID>" + XmlValue(pInvtID) + "</InvtID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
+                string strXMLPara = "<NewDataSet><BusinessObject><UserID>" + XmlValue(pName) + "</UserID><InvtID>" + XmlValue(pInvtID) + "</InvtID><VendID>" + XmlValue(pVendID) + "</VendID><BeginDate>" + XmlValue(pBDate) + "</BeginDate><EndDate>" + XmlValue(pEDate) + "</EndDate></BusinessObject></NewDataSet>";
 
                 SqlDataAdapter adapter = new SqlDataAdapter();
                 command = connection.CreateCommand();
-                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_InvtBalance_WebServiceByInvt @smallTD,0,''";
-                command.Parameters.Add("@smallTD", SqlDbType.NVarChar, -1).Value = smallTD;
+                command.CommandText = "USE [InfinityERP] EXEC uspws_SEL_InvtBalance_WebServiceByInvt @pXml,0,''";
+                command.Parameters.Add("@pXml", SqlDbType.NVarChar, -1).Value = strXMLPara;
                 adapter.SelectCommand = command;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
@@ -627,10 +617,8 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
                     string sDate;
                     string eDate;
@@ -643,16 +631,16 @@ namespace inPICountService
                     dateT = dateT.AddDays(-31);
                     sDate = dateT.ToString("yyyy.MM.dd");
 
-                    string smallTD = "<NewDataSet><Table><SheetDate>" + sDate + "</SheetDate><SheetDateEnd>" + eDate + "</SheetDateEnd></Table></NewDataSet>";
+                    string strXMLPara = "<NewDataSet><Table><SheetDate>" + sDate + "</SheetDate><SheetDateEnd>" + eDate + "</SheetDateEnd></Table></NewDataSet>";
 
-                    Shared.Library.CResult result2 = ExecuteStoredProc(token, "HR_AcceptFinger", "SM", smallTD, "WEB");
-                    if (result2.retType != EReturnType.Success)
+                    Shared.Library.CResult result = ExecuteStoredProc(token, "HR_AcceptFinger", "SM", strXMLPara, "WEB");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -675,20 +663,18 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
+                    Shared.Library.CResult result = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
 
-                    if (result2.retType != EReturnType.Success)
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    DataSet ds = result2.retData as DataSet;
+                    DataSet ds = result.retData as DataSet;
                     string rptParams = "";
                     if (ds.Tables[0].Rows.Count > 0)
                     {
@@ -732,14 +718,14 @@ namespace inPICountService
                         return;
                     }
 
-                    result2 = ExecuteStoredProc(token, "usphr_Modify_FingerAllow", "SM", rptParams, "");
-                    if (result2.retType != EReturnType.Success)
+                    result = ExecuteStoredProc(token, "usphr_Modify_FingerAllow", "SM", rptParams, "");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -772,19 +758,17 @@ namespace inPICountService
                 Context.Response.Clear();
                 Context.Response.ContentType = "application/json";
 
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
-                    if (result2.retType != EReturnType.Success)
+                    Shared.Library.CResult result = ExecuteQuery(token, "uspis_GET_hrEmpAcceptFinger", "SM", "<NewDataSet><EmpAcceptFinger><EmpCode>" + XmlValue(pEmpCode) + "</EmpCode><SheetDate>" + XmlValue(pSheetdate) + "</SheetDate><RegDate>" + XmlValue(pLast) + "</RegDate></EmpAcceptFinger></NewDataSet>", "");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    DataSet ds = result2.retData as DataSet;
+                    DataSet ds = result.retData as DataSet;
                     string rptParams = "";
                     if (ds.Tables[0].Rows.Count > 0)
                     {
@@ -815,14 +799,14 @@ namespace inPICountService
                         return;
                     }
 
-                    result2 = ExecuteStoredProc(token, "usphr_Modify_FingerDeny", "SM", rptParams, "");
-                    if (result2.retType != EReturnType.Success)
+                    result = ExecuteStoredProc(token, "usphr_Modify_FingerDeny", "SM", rptParams, "");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -842,21 +826,19 @@ namespace inPICountService
         {
             try
             {
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
-                    string smallTD = "<NewDataSet><Table><UserID>" + XmlValue(pName) + "</UserID></Table></NewDataSet>";
+                    string strXMLPara = "<NewDataSet><Table><UserID>" + XmlValue(pName) + "</UserID></Table></NewDataSet>";
 
-                    Shared.Library.CResult result2 = ExecuteQuery(token, "HR_AcceptFinger_History", "SM", smallTD.ToString(), "");
-                    if (result2.retType != EReturnType.Success)
+                    Shared.Library.CResult result = ExecuteQuery(token, "HR_AcceptFinger_History", "SM", strXMLPara, "");
+                    if (result.retType != EReturnType.Success)
                     {
-                        SendResult(result2);
+                        SendResult(result);
                         return;
                     }
 
-                    SendResult(result2);
+                    SendResult(result);
                 }
                 else
                 {
@@ -918,11 +900,8 @@ namespace inPICountService
         {
             try
             {
-                Boolean isLogin = false;
                 Infinity.Shared.C.Globals.CGlobalsERP LoggedGlobals;
-                isLogin = CheckLogin(token, out LoggedGlobals);
-
-                if (isLogin)
+                if (CheckLogin(token, out LoggedGlobals))
                 {
                     XDocument xml = JsonConvert.DeserializeXNode(json, "NewDataSet");
 

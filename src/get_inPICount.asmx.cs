@@ -67,7 +67,7 @@ namespace inPICountService
                 if (dsTmp.Tables[0].Rows.Count != 0)
                 {
                     string resultString = GetJSONString(dsTmp.Tables[0]);
-                    resultString = GetJSONString(dsTmp.Tables[0]).Substring(0, GetJSONString(dsTmp.Tables[0]).Length - 1);
+                    resultString = resultString.Substring(0, resultString.Length - 1);
 
                     string resultString2 = "";
                     
@@ -164,7 +164,7 @@ namespace inPICountService
                 if (dsTmp.Tables[0].Rows.Count != 0)
                 {
                     string resultString = GetJSONString(dsTmp.Tables[0]);
-                    resultString = GetJSONString(dsTmp.Tables[0]).Substring(0, GetJSONString(dsTmp.Tables[0]).Length - 1);
+                    resultString = resultString.Substring(0, resultString.Length - 1);
 
                     string resultString2 = "";
                     string resultString3 = "";
@@ -427,7 +427,7 @@ namespace inPICountService
                 {
                     string resultString = GetJSONString(dsTmp.Tables[0]);
 
-                    resultString = GetJSONString(dsTmp.Tables[0]).Substring(0, GetJSONString(dsTmp.Tables[0]).Length - 1);
+                    resultString = resultString.Substring(0, resultString.Length - 1);
 
                     string resultString3 = "";
                     if (dsTmp.Tables[1].Rows.Count > 0)
@@ -467,10 +467,10 @@ namespace inPICountService
                                                 ,int pOvertime, string pIsfullday, string pIswithwage, string pIsExcused, string pIsCheckIn, string pIsCheckOut, string pIsSendEmail)
         {
             string psIsfullday = "N", psIswithwage = "N", psIsCheckIn = "N", psIsCheckOut = "N";
-            if (pIsfullday.ToString() == "true") psIsfullday = "Y";
-            if (pIswithwage.ToString() == "true") psIswithwage = "Y";
-            if (pIsCheckIn.ToString() == "true") psIsCheckIn = "Y";
-            if (pIsCheckOut.ToString() == "true") psIsCheckOut = "Y";
+            if (pIsfullday == "true") psIsfullday = "Y";
+            if (pIswithwage == "true") psIswithwage = "Y";
+            if (pIsCheckIn == "true") psIsCheckIn = "Y";
+            if (pIsCheckOut == "true") psIsCheckOut = "Y";
 
             
             try
@@ -491,7 +491,7 @@ namespace inPICountService
                     }
                     SendResult(res);
 
-                    if (pIsSendEmail.ToString() == "true")
+                    if (pIsSendEmail == "true")
                     {
                         string pPreType = "";
                         if (pIsExcused == "O")

@@ -86,9 +86,7 @@ namespace inPICountService
                     return;
                 }
 
-                object data = pResult.retData;
-
-                DataSet pDs = data as DataSet;
+                DataSet pDs = pResult.retData as DataSet;
 
                 if (pDs == null || pDs.Tables.Count < 5)
                 {
@@ -436,7 +434,7 @@ namespace inPICountService
                 if (db.Tables[0].Rows.Count != 0) 
                 {
                     string strResult = GetJSONString(db.Tables[0]);
-                    strResult = GetJSONString(db.Tables[0]).Substring(0, GetJSONString(db.Tables[0]).Length - 1);
+                    strResult = strResult.Substring(0, strResult.Length - 1);
                     string strResultDetail = "";
                     if(db.Tables[1].Rows.Count>0)
                         strResultDetail = GetJSONString(db.Tables[1]).Substring(1, GetJSONString(db.Tables[1]).Length - 1);
@@ -525,7 +523,7 @@ namespace inPICountService
                 if (db.Tables[0].Rows.Count != 0)
                 {
                     string strResult = GetJSONString(db.Tables[0]);
-                    strResult = GetJSONString(db.Tables[0]).Substring(0, GetJSONString(db.Tables[0]).Length - 1);
+                    strResult = strResult.Substring(0, strResult.Length - 1);
                     string strResultDetail = "";
                     if (db.Tables[1].Rows.Count > 0)
                         strResultDetail = GetJSONString(db.Tables[1]).Substring(1, GetJSONString(db.Tables[1]).Length - 1);

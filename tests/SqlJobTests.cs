@@ -30,7 +30,7 @@ public class SqlJobTests
         var json = Json(Get("getDashboard", ("token", Token), ("pName", "u1"), ("pVendID", "V9"), ("pBDate", "2024.01.01"), ("pEDate", "2024.01.31")));
         Assert.Equal(new[] { "10", "20" }, Names(json.GetProperty("table1"), "Amt"));
         Assert.Equal("y", json.GetProperty("table4")[0].GetProperty("Y").GetString());
-        Assert.Contains("@smallTD=<NewDataSet><BusinessObject><UserID>u1</UserID><VendID>V9</VendID><BeginDate>2024.01.01</BeginDate><EndDate>2024.01.31</EndDate>", LastCall("uspws_SEL_Dashboard_WebService"));
+        Assert.Contains("@pXml=<NewDataSet><BusinessObject><UserID>u1</UserID><VendID>V9</VendID><BeginDate>2024.01.01</BeginDate><EndDate>2024.01.31</EndDate>", LastCall("uspws_SEL_Dashboard_WebService"));
         Assert.Equal("Дахин нэвтэрнэ үү.", Error(Get("getDashboard", ("token", "no-such-token"), ("pName", "u1"), ("pVendID", "V9"), ("pBDate", "2024.01.01"), ("pEDate", "2024.01.31"))));
     }
 
