@@ -565,20 +565,20 @@ namespace inPICountService
                     return ret;
 
                 pers = (CPermissions)ret.retData;
-                DataTable[] permid = new DataTable[pers.Count];
+                DataTable[] permTables = new DataTable[pers.Count];
                 for (int i = 0; i < pers.Count; i++)
                 {
-                    permid[i] = new DataTable(pers[i].FormName);
-                    permid[i].Columns.AddRange(new[] {
+                    permTables[i] = new DataTable(pers[i].FormName);
+                    permTables[i].Columns.AddRange(new[] {
                         new DataColumn("ReadPermission", typeof(bool)),
                         new DataColumn("InsertPermission", typeof(bool)),
                         new DataColumn("ModifyPermission", typeof(bool)),
                         new DataColumn("DeletePermission", typeof(bool)),
                         new DataColumn("ExecutePermission", typeof(bool))
                     });
-                    permid[i].Rows.Add(pers[i].ReadPermission, pers[i].InsertPermission, pers[i].ModifyPermission, pers[i].DeletePermission, pers[i].ExecutePermission);
+                    permTables[i].Rows.Add(pers[i].ReadPermission, pers[i].InsertPermission, pers[i].ModifyPermission, pers[i].DeletePermission, pers[i].ExecutePermission);
                 }
-                ret.retData = permid;
+                ret.retData = permTables;
                 return ret;
             }
             else return new CResult(101, "Дахин нэвтэрнэ үү.");

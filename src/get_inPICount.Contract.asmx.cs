@@ -343,7 +343,7 @@ namespace inPICountService
 		/// <summary>
 		/// Returns null after sending the error response, so callers must stop when they get null.
 		/// </summary>
-		private DataTable GetProductPropery(string token, object ProductID, string ShowType)
+		private DataTable GetProductProperty(string token, object ProductID, string ShowType)
 		{
 			// Бүтээгдэхүүний шинжүүд
 			var result = ExecuteQuery(token, "IS_021", "SM", "<NewDataSet><Product><ProductID>" + SecurityElement.Escape(Convert.ToString(ProductID))
@@ -456,7 +456,7 @@ namespace inPICountService
 				}
 
 				// get data
-				var dt = GetProductPropery(token, ProductID, "C");
+				var dt = GetProductProperty(token, ProductID, "C");
 				if (dt == null) return;
 
 				// send data to website
@@ -530,7 +530,7 @@ namespace inPICountService
 				{
 					// Properties are loaded for the product of the first item only, so all items
 					// of one contract are treated as sharing a product.
-					dt = GetProductPropery(token, dt.Rows[0]["ProductID"], "C");
+					dt = GetProductProperty(token, dt.Rows[0]["ProductID"], "C");
 					if (dt == null) return;
 					outData.Tables.Add(dt);
 				}
@@ -722,7 +722,7 @@ namespace inPICountService
 					}
 
 					//  бүтээгдэхүүний шинжүүд
-					dtSrc = GetProductPropery(token, items.First().Element("ProductID").Value, "C");
+					dtSrc = GetProductProperty(token, items.First().Element("ProductID").Value, "C");
 					if (dtSrc == null) return false;
 					var drProp = dtSrc.Select("isRequired = 'Y'");
 					foreach (var dr in drProp)
@@ -773,7 +773,7 @@ namespace inPICountService
 				
 				// get data
 				// Бүтээгдэхүүний шинжүүд
-				var dt = GetProductPropery(token, ProductID, "S");
+				var dt = GetProductProperty(token, ProductID, "S");
 				if (dt == null) return;
 
 				// send data to website

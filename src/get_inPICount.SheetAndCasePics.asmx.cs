@@ -73,11 +73,11 @@ namespace inPICountService
                 xData.Tables.Add(dt);
 
                 // Product properties are fetched only when an item row exists, so a new sheet
-                // normally gets no property table. A null result means GetProductPropery has
+                // normally gets no property table. A null result means GetProductProperty has
                 // already sent its own response.
                 if (dt.Rows.Count > 0)
                 {
-                    dt = GetProductPropery(token, dt.Rows[0]["ProductID"], "S");
+                    dt = GetProductProperty(token, dt.Rows[0]["ProductID"], "S");
                     if (dt == null) return;
                     xData.Tables.Add(dt);
                 }
@@ -194,7 +194,7 @@ namespace inPICountService
                     string contractNo = xDataRoot.Root.Element("ContractNo").Value;
                     string SheetNo = xDataRoot.Root.Element("SheetNo").Value;
                     string reportName = "";
-                    string json2 = "";
+                    string xmlParam = "";
                     string dispType = "";
                     // The report and its parameter document depend on the client company and then
                     // on the product. An unknown company leaves reportName empty, so no report is
@@ -204,7 +204,7 @@ namespace inPICountService
                         case "PRACTICAL":
                             // PRACTICAL reports are keyed by SheetNo, while BODI reports further
                             // down are keyed by ContractNo.
-                            json2 = string.Format("<NewDataSet><BusinessObject><SheetNo>{0}</SheetNo></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(SheetNo));
+                            xmlParam = string.Format("<NewDataSet><BusinessObject><SheetNo>{0}</SheetNo></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(SheetNo));
                             switch (productID)
                             {
                                 case "10115":
@@ -248,7 +248,7 @@ namespace inPICountService
                             }
                             break;
                         case "BODI":
-                            json2 = string.Format("<NewDataSet><BusinessObject><FieldName>ContractNo</FieldName><Value>{0}</Value></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(contractNo));
+                            xmlParam = string.Format("<NewDataSet><BusinessObject><FieldName>ContractNo</FieldName><Value>{0}</Value></BusinessObject></NewDataSet>", System.Security.SecurityElement.Escape(contractNo));
                             switch (productID)
                             {
                                 case "0105": // Даатгуулагчийн хариуцлагын даатгал
@@ -285,7 +285,7 @@ namespace inPICountService
                             }
                             break;
                     }
-                    if (reportName != "") GenerateReport(token, reportName, dispType, json2);
+                    if (reportName != "") GenerateReport(token, reportName, dispType, xmlParam);
                 }
                 else SendError(101, "Дахин нэвтэрнэ үү.");
             }
@@ -710,9 +710,9 @@ namespace inPICountService
             if (CasePicsPath == "") return;
             // The share root is connected first, only to create the base folder, and then
             // disconnected before the full path is connected.
-            string driver = Path.GetPathRoot(CasePicsPath);
+            string drive = Path.GetPathRoot(CasePicsPath);
 
-            if (ConnectSharedFolder(driver))
+            if (ConnectSharedFolder(drive))
             {
                 try
                 {
@@ -720,7 +720,7 @@ namespace inPICountService
                 }
                 finally
                 {
-                    DisconnectSharedFolder(driver);
+                    DisconnectSharedFolder(drive);
                 }
             }
             else

@@ -40,9 +40,9 @@ namespace inPICountService
 
                 if (ds.Tables[0].Rows.Count != 0)
                 {
-                    string reader = GetJSONString(ds.Tables[0]).Replace("{\"MainMenu\" : ", "");
-                    reader = reader.Substring(0, reader.Length - 1);
-                    return reader;
+                    string strResult = GetJSONString(ds.Tables[0]).Replace("{\"MainMenu\" : ", "");
+                    strResult = strResult.Substring(0, strResult.Length - 1);
+                    return strResult;
                 }
                 else
                 {

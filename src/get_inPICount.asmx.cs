@@ -657,31 +657,31 @@ namespace inPICountService
                 objAdapter.Fill(dsTmp);
                 dsTmp.Tables[0].TableName = "EmpPayroll";
                 dsTmp.Tables[1].TableName = "PayrollDesc";
-                DataTable dsTemp = new DataTable();
-                dsTemp.Columns.AddRange(new DataColumn[] {
+                DataTable dtPayroll = new DataTable();
+                dtPayroll.Columns.AddRange(new DataColumn[] {
                     new DataColumn("FieldName"),
                     new DataColumn("Descr"),
                     new DataColumn("ViewOrder",typeof(decimal)),
                     new DataColumn("CurValue"),
                     new DataColumn("FormulaDisplay")
                 });
-                dsTemp.TableName = "Payroll";
-                dsTemp.AcceptChanges();
+                dtPayroll.TableName = "Payroll";
+                dtPayroll.AcceptChanges();
                 foreach (DataRow row in dsTmp.Tables[1].Rows)
                 {
-                    DataRow newRow = dsTemp.NewRow();
+                    DataRow newRow = dtPayroll.NewRow();
 
                     newRow["FieldName"] = row["FieldName"].ToString();
                     newRow["Descr"] = row["Descr"].ToString();
                     newRow["ViewOrder"] = row["ViewOrder"].ToString();
                     newRow["FormulaDisplay"] = row["FormulaDisplay"].ToString();
                     newRow["CurValue"] = dsTmp.Tables[0].Rows[0][row["FieldName"].ToString()].ToString().Replace("\"","");
-                    dsTemp.Rows.Add(newRow);
-                    dsTemp.AcceptChanges();
+                    dtPayroll.Rows.Add(newRow);
+                    dtPayroll.AcceptChanges();
                 }
-                if (dsTemp.Rows.Count != 0)
+                if (dtPayroll.Rows.Count != 0)
                 {
-                    string resultString = GetJSONString(dsTemp);
+                    string resultString = GetJSONString(dtPayroll);
                     Context.Response.Write(resultString);
                 }
                 else
