@@ -143,8 +143,8 @@ namespace inPICountService
                 {
                     using (MailMessage mail = new MailMessage())
                     {
-                        mail.From = new MailAddress((fMail.Trim()));
-                        mail.To.Add("timesheet@insurer.example".Trim());
+                        mail.From = new MailAddress(fMail.Trim());
+                        mail.To.Add("timesheet@insurer.example");
 
                         mail.Subject = "Timesheet Notification";
                         mail.Body = pData;
